@@ -11,7 +11,7 @@ namespace QCImage
 			m_level = -1;
 			m_autowl = false;
 			m_invert = false;
-			Picture = null;
+			bm = null;
 			orientation = null;
 			m_transform = RotateFlipType.RotateNoneFlipNone;
 			Tag = owner;
@@ -19,16 +19,16 @@ namespace QCImage
 		}
 		public void Dispose()
 		{
-			if (this.Picture != null)
+			if (this.bm != null)
 			{
-				this.Picture.Dispose();
-				this.Picture = null;
+				this.bm.Dispose();
+				this.bm = null;
 			}
 		}
 		public bool IsEmpty()
 		{
 			bool result;
-			if (this.m_window == -1 && this.m_level == -1 && this.Picture == null)
+			if (this.m_window == -1 && this.m_level == -1 && this.bm == null)
 			{
 				result = true;
 			}
@@ -50,13 +50,13 @@ namespace QCImage
 				this.m_level = source.m_level;
 				this.m_autowl = source.m_autowl;
 				this.m_invert = source.m_invert;
-				if ((copy_bitmap == true) && source.Picture != null)
+				if ((copy_bitmap == true) && source.bm != null)
 				{
-					this.Picture = (Bitmap) source.Picture.Clone();
+					this.bm = (Bitmap) source.bm.Clone();
 				}
 				else
 				{
-		            this.Picture = null;
+		            this.bm = null;
 				}
 				this.orientation = new Orientation(source.orientation);
 				this.m_transform = source.m_transform;
@@ -80,7 +80,7 @@ namespace QCImage
 		public int m_level;
 		public bool m_autowl;
 		public bool m_invert;
-		public Bitmap Picture;
+		public Bitmap bm;
 		public Orientation orientation;
 		public RotateFlipType m_transform;
 		internal Object Tag;

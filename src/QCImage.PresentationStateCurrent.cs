@@ -1,7 +1,7 @@
 using System;
 using System.Drawing.Imaging;
 using System.Windows.Forms;
-using Rallelin.DicomLib;
+using Pacsgear.DicomLib;
 namespace QCImage
 {
 	public enum Position

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using NAudio.Wave;  // Include the NAudio.Wave namespace 
-using Rallelin.DicomLib;
+using Pacsgear.DicomLib;
 
 namespace QCImage
 {

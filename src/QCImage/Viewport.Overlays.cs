@@ -929,4 +929,23 @@ namespace QCImage
 				catch{}
 			}
 		}
+		public class AngleOverlay : Overlay
+		{
+			public Point ip3 = Point.Empty;
+
+			public override void Draw(Graphics g, Viewport v, Font f, int cell_index) { throw new NotImplementedException("#5"); }
+		}
+
+		public class CobbAngleOverlay : Overlay
+		{
+			public Point ip3 = Point.Empty;
+			public Point ip4 = Point.Empty;
+
+			public override void Draw(Graphics g, Viewport v, Font f, int cell_index) { throw new NotImplementedException("#5"); }
+		}
+
+		public class ROIOverlay : Overlay
+		{
+			public override void Draw(Graphics g, Viewport v, Font f, int cell_index) { throw new NotImplementedException("#5"); }
+		}
 }

@@ -9,7 +9,7 @@ using System.IO;
 using System.Diagnostics.Contracts;
 using System.Xml;
 using System.Text.RegularExpressions;
-using DICOMLib;
+using Pacsgear.DicomLib;
 
 namespace QCImage
 {
@@ -155,6 +155,59 @@ namespace QCImage
            ToolStripMenuItem i = (ToolStripMenuItem )sender;
            VPmenuItemClicked(i.Tag, i.Name, null);
         }
+        private void contextMenuStrip1_Opening(object sender, CancelEventArgs e)
+        {
+            LocalizeMenuItems(contextMenuStrip1.Items);
+            loadOrigToolStripMenuItem.Visible = img != null && img.loaded_compressed;
+            if (VPmenuOpening != null)
+                VPmenuOpening(this, e);
+        }
+        private void LocalizeMenuItems(ToolStripItemCollection items)
+        {
+            foreach (ToolStripItem item in items)
+            {
+                if (string.IsNullOrEmpty(item.Text) && !string.IsNullOrEmpty(item.Name))
+                    item.Text = mLocalizer.Format(item.Name);
+                if (item is ToolStripMenuItem)
+                    LocalizeMenuItems(((ToolStripMenuItem)item).DropDownItems);
+            }
+        }
+        private void resetToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
+        private void windowLevelToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
+        private void zoomToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
+        private void panToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
+        private void cineToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
+        private void measureLineToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
+        private void measurePtToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
+        private void measureAngleToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
+        private void measureCobbAngleToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
+        private void measureROIToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
+        private void maskToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
+        private void shutterToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
+        private void reassignToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
+        private void rotate90ToolStripMenuItem_Click_1(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
+        private void rotate270ToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
+        private void rotate180ToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
+        private void flipToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
+        private void flipVerticalToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
+        private void invertColorToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
+        private void toggleTextToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
+        private void toggleScoutToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
+        private void deleteImageToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
+        private void copySeriesToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
+        private void deleteSeriesToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
+        private void reconcileSeriesToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
+        private void splitSeriesToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
+        private void editImgToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
+        private void qcsaveWLToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
+        private void qcsavemodsToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
+        private void validateToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
+        private void exportImageJPGToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
+        private void exportSeriesJPGToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
+        private void exportImageDCMToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
+        private void exportSeriesDCMToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
+        private void printToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
+        private void dicomprintToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
         //
         // Clean up any resources being used.
         //

@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using I18N;
 using System.Threading;
 using System.Xml;
-using PacsGear;
 
 namespace QCImage
 {
@@ -255,6 +254,12 @@ namespace QCImage
             }
         }
 
+        public void ScrollImages(int delta, bool loop) { throw new NotImplementedException("#4"); }
+
+        void Viewport_MouseWheel(object sender, MouseEventArgs e) { throw new NotImplementedException("#4"); }
+
+        void Viewport_MouseMove(object sender, MouseEventArgs e) { throw new NotImplementedException("#4"); }
+
         private void ApllyWindowLevelToAllSlices(Image curimg)
         {
             int temp_w = curimg.m_window;
@@ -374,7 +379,7 @@ namespace QCImage
                                 if (DrawGSPS)
                                     last_selected = "GSPS";
                                 else
-                                    if (img.load_overlay_bitmap || Image.load_bo_by_default && !img.all_overlays_off)
+                                    if (img.load_overlay_bitmap || QCImage.Image.load_bo_by_default && !img.all_overlays_off)
                                         if (!DrawGSPS)
                                             last_selected = "bitmap";
                             }
@@ -471,7 +476,7 @@ namespace QCImage
                     {
                         string TN = "";
                         img.DO.GetS(0x0028, 0x0008, ref TN);
-                        if(img.m_sop_type != Image.SOPType.SOP_IMAGE || imgs.Count < 2 || Image.atoi(TN) > 1)
+                        if(img.m_sop_type != QCImage.Image.SOPType.SOP_IMAGE || imgs.Count < 2 || QCImage.Image.atoi(TN) > 1)
                             VPmenuItemClicked(this, "Delete Series", null);
                         else
                             VPmenuItemClicked(this, "Delete Image|Delete Series", null);
@@ -521,13 +526,13 @@ namespace QCImage
                    if (!img.DO.GetS(0x0008, 0x2144, ref LRS))
                     img.DO.GetS(0x0018, 0x0040, ref LRS);
 
-                if (LRS != "" && Image.atoi(LRS) > 0)
+                if (LRS != "" && QCImage.Image.atoi(LRS) > 0)
                 {
-                    cine_rate = Image.atoi(LRS);
+                    cine_rate = QCImage.Image.atoi(LRS);
                 }
                 else if (img != null && img.DO != null && img.DO.GetS(0x0018, 0x1063, ref LRS))
                 {
-                    float tmp = Image.atof(LRS);
+                    float tmp = QCImage.Image.atof(LRS);
                     if (tmp > 0) cine_rate = (int)System.Math.Round(1000.0 / tmp);
                 }
                 if (cine_rate == 0 && img != null && img.DO != null)

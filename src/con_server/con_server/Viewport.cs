@@ -19,7 +19,7 @@ namespace QCImage
                 return;
 
             ToolStripMenuItem autoItem = new ToolStripMenuItem(
-                this.mLocalizer.Format("Auto"), null,
+                mLocalizer.Format("Auto"), null,
                 new EventHandler(presetsToolStripMenuItem_Click), Keys.F1);
 
             autoItem.Tag = "/";
@@ -827,12 +827,12 @@ namespace QCImage
         {
             int idx = -1;
             float best_distance = 10000, last_distance = 10000;
-            string tmp;
+            string tmp = "";
 
             try
             {
-                if (img.DO.GetS(0x0018, 0x0088, out tmp) && tmp.Length > 0) tolerance = QCImage.Image.atof(tmp) / 2; //spacing between slices
-                else if (img.DO.GetS(0x0018, 0x0050, out tmp) && tmp.Length > 0) tolerance = QCImage.Image.atof(tmp) / 2; //slice thickness
+                if (img.DO.GetS(0x0018, 0x0088, ref tmp) && tmp.Length > 0) tolerance = QCImage.Image.atof(tmp) / 2; //spacing between slices
+                else if (img.DO.GetS(0x0018, 0x0050, ref tmp) && tmp.Length > 0) tolerance = QCImage.Image.atof(tmp) / 2; //slice thickness
                 else
                     tolerance = -1;
             }
@@ -843,15 +843,15 @@ namespace QCImage
 
             int coord = 2; // find the axial orientation (closer to z than to x or y)
 
-            string tmp1, tmp2;
+            string tmp1 = "", tmp2 = "";
 
             try
             {
                 float[] diff = new float[3];
                 for (int i = 0; i < 3; i++)
                 {
-                    img.DO.GetS(0x0020, 0x0037, i, out tmp1);
-                    img.DO.GetS(0x0020, 0x0037, i + 3, out tmp2);
+                    img.DO.GetS(0x0020, 0x0037, i, ref tmp1);
+                    img.DO.GetS(0x0020, 0x0037, i + 3, ref tmp2);
 
                     diff[i] = Math.Abs(QCImage.Image.atof(tmp1) - QCImage.Image.atof(tmp2));
                 }
@@ -884,7 +884,7 @@ namespace QCImage
                             ((Image)imgs[i]).Load(this, 0, 1);
                             simg = (Image)imgs[i];
                         }
-                        simg.DO.GetS(0x0020, 0x0032, coord, out tmp_pos[coord]);
+                        simg.DO.GetS(0x0020, 0x0032, coord, ref tmp_pos[coord]);
                         distance = Math.Abs(pos[coord] - QCImage.Image.atof(tmp_pos[coord]));
                     }
                     catch
@@ -1071,7 +1071,7 @@ namespace QCImage
                 {
                     string studyUID = "";
                     if(imgs[0] !=null && ((Image)imgs[0]).DO !=null)
-                            ((Image)imgs[0]).DO.GetS(0x0020, 0x000D, out studyUID);
+                            ((Image)imgs[0]).DO.GetS(0x0020, 0x000D, ref studyUID);
 
                     if (System.Threading.Thread.CurrentThread.Name != null && System.Threading.Thread.CurrentThread.Name.StartsWith(studyUID))
                     {

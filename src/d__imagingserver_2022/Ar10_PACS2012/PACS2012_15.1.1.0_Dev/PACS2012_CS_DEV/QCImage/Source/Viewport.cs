@@ -160,7 +160,7 @@ namespace QCImage
 						scout_start_d = "";
 						c_img.DO.GetS(0x20, 0x32, 2, ref scout_img_start);
 
-						Image prim_im = (Image)(overlay_V.imgs[overlay_V.FindImageAtPosition(new float[3] { 0f, 0f, Image.atof(scout_img_start) }, 1.0f)]);
+						Image prim_im = (Image)(overlay_V.imgs[overlay_V.FindImageAtPosition(new float[3] { 0f, 0f, QCImage.Image.atof(scout_img_start) }, 1.0f)]);
 
 						Bitmap overlay_bm = prim_im.GetBitmap(overlay_V.img.m_window, overlay_V.img.m_level);
 						if (overlay_bm != null)
@@ -174,7 +174,7 @@ namespace QCImage
 
 							float zoom_factor_x, zoom_factor_y;
 							zoom_factor_x = ((float)(bm.Width)) / ((float)(overlay_bm.Width));
-							zoom_factor_y = Image.atof(prime_start_d)/Image.atof(scout_start_d);
+							zoom_factor_y = QCImage.Image.atof(prime_start_d)/QCImage.Image.atof(scout_start_d);
 							zoom_factor_x *= zoom_factor_y;
 
 							Rectangle dest = cells[cell_index];

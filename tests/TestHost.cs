@@ -1,0 +1,48 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+
+namespace QCImage.Tests
+{
+    /// <summary>
+    /// The test runner is the host program here: like an installer, lay the config folder
+    /// that the library ships beside its exe (Application.StartupPath), and find the fixtures.
+    /// </summary>
+    public static class TestHost
+    {
+        static TestHost()
+        {
+            string from = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config");
+            string to = Path.Combine(Application.StartupPath, "config");
+            Directory.CreateDirectory(to);
+            foreach (string file in Directory.GetFiles(from))
+                File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true);
+        }
+
+        public static void Install() { }
+
+        public static string Fixture(string name)
+        {
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "fixtures", name);
+        }
+
+        public static ToolStripMenuItem MenuItem(Viewport v, string name)
+        {
+            return Find(v.contextMenuStrip1.Items, name);
+        }
+
+        private static ToolStripMenuItem Find(ToolStripItemCollection items, string name)
+        {
+            foreach (ToolStripItem item in items)
+            {
+                if (item.Name == name)
+                    return (ToolStripMenuItem)item;
+                ToolStripMenuItem sub = item is ToolStripMenuItem ? Find(((ToolStripMenuItem)item).DropDownItems, name) : null;
+                if (sub != null)
+                    return sub;
+            }
+            return null;
+        }
+    }
+}
