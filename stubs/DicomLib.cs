@@ -2,7 +2,6 @@
 // written here from what QCImage calls; not the maker's code.
 using System;
 using System.Collections;
-using System.Windows.Forms;
 
 namespace Pacsgear.DicomLib
 {
@@ -49,7 +48,7 @@ namespace Pacsgear.DicomLib
         }
     }
 
-    public class DicomObject : GroupList
+    public partial class DicomObject : GroupList
     {
         public int MaxFrames;
         public int FrameOffset;
@@ -70,9 +69,5 @@ namespace Pacsgear.DicomLib
         public void Apply(ExtTag tag) { throw new NotImplementedException("#3"); }
         public DicomObject GetFileMetaInformation() { throw new NotImplementedException("#3"); }
     }
-
-    public class ImageDetails : Form
-    {
-        public ImageDetails(DicomObject dicomObject, bool all) { throw new NotImplementedException("#8"); }
     }
 }
