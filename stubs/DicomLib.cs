@@ -69,5 +69,4 @@ namespace Pacsgear.DicomLib
         public void Apply(ExtTag tag) { throw new NotImplementedException("#3"); }
         public DicomObject GetFileMetaInformation() { throw new NotImplementedException("#3"); }
     }
-    }
 }
