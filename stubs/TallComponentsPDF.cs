@@ -1,19 +1,32 @@
 // Stand-in for the maker's supplier library TallComponents.PDF: a PDF document and its pages,
-// written here from what QCImage calls; not the supplier's code.
+// written here from what QCImage calls; not the supplier's code. Hands on to PdfPig.
 using System;
 using System.IO;
+using UglyToad.PdfPig;
 
 namespace TallComponents.PDF
 {
     public class Document
     {
-        public Document(BinaryReader reader) { throw new NotImplementedException("#7"); }
+        private readonly PageCollection pages;
 
-        public PageCollection Pages { get { throw new NotImplementedException("#7"); } }
+        public Document(BinaryReader reader)
+        {
+            MemoryStream ms = new MemoryStream();
+            reader.BaseStream.CopyTo(ms);
+            using (PdfDocument pdf = PdfDocument.Open(ms.ToArray()))
+                pages = new PageCollection(pdf.NumberOfPages);
+        }
+
+        public PageCollection Pages { get { return pages; } }
     }
 
     public class PageCollection
     {
-        public int Count { get { throw new NotImplementedException("#7"); } }
+        private readonly int count;
+
+        internal PageCollection(int count) { this.count = count; }
+
+        public int Count { get { return count; } }
     }
 }
