@@ -1,0 +1,161 @@
+using System;
+using System.Collections;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Threading;
+using NAudio.Wave;
+using QCImage;
+using SRBitmapCreator;
+using Xunit;
+
+namespace QCImage.Tests
+{
+    public class NonImageObjectTests
+    {
+        public NonImageObjectTests()
+        {
+            TestHost.Install();
+        }
+
+        private static Viewport Load(Func<Viewport, bool> done, params string[] fixtures)
+        {
+            Viewport v = new Viewport(new Size(256, 256), true);
+            v.Init(fixtures.Select(TestHost.Fixture).ToArray(), null);
+            v.ContinueLoading();
+            Stopwatch sw = Stopwatch.StartNew();
+            while (!done(v) && sw.ElapsedMilliseconds < 20000)
+                Thread.Sleep(50);
+            Assert.True(done(v), "loading did not finish");
+            return v;
+        }
+
+        private static bool AllLoaded(Viewport v, int count)
+        {
+            lock (v.imgs.SyncRoot)
+                return v.imgs.Count == count && v.imgs.Cast<QCImage.Image>().All(i => i.IsLoaded());
+        }
+
+        private static byte[] Pixels(Bitmap bm)
+        {
+            BitmapData d = bm.LockBits(new Rectangle(Point.Empty, bm.Size), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+            byte[] b = new byte[d.Stride * d.Height];
+            Marshal.Copy(d.Scan0, b, 0, b.Length);
+            bm.UnlockBits(d);
+            return b;
+        }
+
+        // The rows of text on a page: per band of rows holding a dark pixel, its leftmost dark column
+        private static int[] Bands(Bitmap bm)
+        {
+            byte[] b = Pixels(bm);
+            int stride = b.Length / bm.Height;
+            var lefts = new System.Collections.Generic.List<int>();
+            bool inside = false;
+            for (int y = 0; y < bm.Height; y++)
+            {
+                int left = -1;
+                for (int x = 0; x < bm.Width && left < 0; x++)
+                    if (b[y * stride + 3 * x] < 250)
+                        left = x;
+                if (left >= 0 && !inside)
+                    lefts.Add(left);
+                else if (left >= 0)
+                    lefts[lefts.Count - 1] = Math.Min(lefts[lefts.Count - 1], left);
+                inside = left >= 0;
+            }
+            return lefts.ToArray();
+        }
+
+        [Fact]
+        public void StructuredReportBecomesPagesOfItsLinesInOrder()
+        {
+            using (Viewport v = Load(vp => AllLoaded(vp, 2), "sr.dcm"))
+            {
+                // header, then the content tree indented by depth; options.xml's SRDISPLAY turns ^ into a space
+                ArrayList lines = new ArrayList { "Patient: Doe Jane   ID: QC0001", "Study: Chest study   Date: 20240102", "Chest Report", "",
+                    "Findings", "    Finding: Small nodule", "    Finding site: Right lung", "    Diameter: 12 mm",
+                    "Exam date: 20240102", "Signed at: 20240102103000", "Observer: Doe John", "Study UID: 1.2.3.4", "Impression: Line 1" };
+                for (int i = 2; i <= 70; i++)
+                    lines.Add("Line " + i);
+                ArrayList pages = SRtoBMP.TextToBitmap(lines, v.dpi);
+                Assert.Equal(2, pages.Count);
+                for (int i = 0; i < 2; i++)
+                {
+                    QCImage.Image img = (QCImage.Image)v.imgs[i];
+                    Assert.Equal(QCImage.Image.SOPType.SOP_SR, img.m_sop_type);
+                    Assert.Equal(Pixels((Bitmap)pages[i]), Pixels(img.bm));
+                }
+            }
+        }
+
+        [Fact]
+        public void LinesFillLetterPagesInOrderIndentedByLeadingSpacesAndLongOnesWrap()
+        {
+            ArrayList lines = new ArrayList();
+            for (int i = 0; i < 100; i++)
+                lines.Add(i % 2 == 0 ? "H" : "    H");
+            ArrayList pages = SRtoBMP.TextToBitmap(lines, 72);
+            Assert.Equal(2, pages.Count);
+            Assert.All(pages.Cast<Bitmap>(), p => Assert.Equal(new Size(612, 792), p.Size));
+            int[] first = Bands((Bitmap)pages[0]), second = Bands((Bitmap)pages[1]);
+            Assert.Equal(100, first.Length + second.Length);
+            Assert.All(first.Where((l, i) => i % 2 == 1), l => Assert.True(l > first[0] + 20));
+            Assert.All(first.Where((l, i) => i % 2 == 0), l => Assert.Equal(first[0], l));
+
+            Bitmap wrapped = (Bitmap)SRtoBMP.TextToBitmap(new ArrayList { "    " + string.Join(" ", Enumerable.Repeat("word", 60)) }, 72)[0];
+            int[] rows = Bands(wrapped);
+            Assert.True(rows.Length > 1);
+            Assert.All(rows, l => Assert.Equal(rows[0], l));
+        }
+
+        [Fact]
+        public void EncapsulatedPdfGivesOneImagePerPageHoldingTheDocument()
+        {
+            using (Viewport v = Load(vp => AllLoaded(vp, 2), "pdf.dcm"))
+            {
+                QCImage.Image[] imgs = v.imgs.Cast<QCImage.Image>().ToArray();
+                Assert.All(imgs, i => Assert.Equal(QCImage.Image.SOPType.SOP_PDF, i.m_sop_type));
+                TallComponents.PDF.Document doc = Assert.IsType<TallComponents.PDF.Document>(imgs[0].image_data);
+                Assert.Same(doc, imgs[1].image_data);
+                Assert.Equal(2, doc.Pages.Count);
+            }
+        }
+
+        [Theory]
+        [InlineData("wave.dcm")]
+        [InlineData("wave_be.dcm")]
+        public void WaveformIsSetAsideAndItsWaveFileHoldsTheTone(string fixture)
+        {
+            using (Viewport v = Load(vp => vp.waveforms_unassigned.Count == 1, fixture))
+            {
+                Assert.Empty(v.imgs);
+                using (WaveFile wf = new WaveFile((QCImage.Image)v.waveforms_unassigned[0]))
+                {
+                    wf.WaveBuffer.Position = 0;
+                    WaveFileReader r = new WaveFileReader(wf.WaveBuffer);
+                    Assert.Equal(1, r.WaveFormat.Channels);
+                    Assert.Equal(8000, r.WaveFormat.SampleRate);
+                    Assert.Equal(16, r.WaveFormat.BitsPerSample);
+                    byte[] data = new byte[r.Length];
+                    Assert.Equal(800, r.Read(data, 0, data.Length));
+                    short[] samples = Enumerable.Range(0, 400).Select(n => BitConverter.ToInt16(data, 2 * n)).ToArray();
+                    Assert.Equal(Enumerable.Range(0, 400).Select(n => (short)Math.Round(10000 * Math.Sin(2 * Math.PI * n / 8))), samples);
+                }
+            }
+        }
+
+        [Fact]
+        public void FileThatIsNoDicomGivesTheErrorPage()
+        {
+            using (Viewport v = Load(vp => vp.imgs.Count == 1 && ((QCImage.Image)vp.imgs[0]).bm != null, "notdicom.dcm"))
+            {
+                Bitmap page = (Bitmap)SRtoBMP.TextToBitmap(new ArrayList { "", "", "", "", "Unable to process image" }, 72)[0];
+                Assert.Equal(Pixels(page), Pixels(((QCImage.Image)v.imgs[0]).bm));
+            }
+        }
+    }
+}
