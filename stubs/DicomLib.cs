@@ -168,6 +168,7 @@ namespace Pacsgear.DicomLib
             { 0x00283010, "SQ" }, { 0x00283110, "SQ" }, { 0x00289110, "SQ" }, { 0x00289132, "SQ" },
             { 0x00700001, "SQ" }, { 0x00700008, "SQ" }, { 0x00700009, "SQ" }, { 0x52009229, "SQ" },
             { 0x52009230, "SQ" }, { 0x54000100, "SQ" }, { 0x0040A170, "SQ" },
+            { 0x0040A043, "SQ" }, { 0x0040A730, "SQ" }, { 0x0040A168, "SQ" }, { 0x0040A300, "SQ" }, { 0x004008EA, "SQ" },
         };
 
         private DicomElement Values(int group, int element, int index, out string[] values)
