@@ -26,7 +26,7 @@ namespace QCImage
         {
             if (wo != null)
             {
-                wo.Dispose();
+                try { wo.Dispose(); } catch { }
             }
             wo = null;
         }
