@@ -129,9 +129,8 @@ namespace QCImage.Tests
         [InlineData("wave_be.dcm")]
         public void WaveformIsSetAsideAndItsWaveFileHoldsTheTone(string fixture)
         {
-            using (Viewport v = Load(vp => vp.waveforms_unassigned.Count == 1, fixture))
+            using (Viewport v = Load(vp => vp.waveforms_unassigned.Count == 1 && vp.imgs.Count == 0, fixture))
             {
-                Assert.Empty(v.imgs);
                 using (WaveFile wf = new WaveFile((QCImage.Image)v.waveforms_unassigned[0]))
                 {
                     wf.WaveBuffer.Position = 0;
