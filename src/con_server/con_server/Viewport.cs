@@ -1036,7 +1036,7 @@ namespace QCImage
                 }
             }
 
-            if (m_index != cur_index)
+            if (m_index != cur_index || m_blank)
             {
                 index = cur_index;
                 try
