@@ -24,9 +24,21 @@ namespace QCImage.Tests
             Viewport v = new Viewport(new Size(256, 256), true);
             v.Init(fixtures.Select(TestHost.Fixture).ToArray(), null);
             v.ContinueLoading();
-            for (int i = 0; i < 100 && (v.isLoadingPending() || v.imgs.Cast<QCImage.Image>().Any(im => !im.IsLoaded())); i++)
+            for (int i = 0; i < 100 && Pending(v); i++)
                 Thread.Sleep(100);
             return v;
+        }
+
+        private static bool Pending(Viewport v)
+        {
+            try
+            {
+                return v.isLoadingPending() || v.imgs.Cast<QCImage.Image>().Any(im => !im.IsLoaded());
+            }
+            catch (InvalidOperationException) // the loader changed imgs meanwhile
+            {
+                return true;
+            }
         }
 
         [Fact]
