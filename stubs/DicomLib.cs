@@ -170,20 +170,13 @@ namespace Pacsgear.DicomLib
             { 0x52009230, "SQ" }, { 0x54000100, "SQ" }, { 0x0040A170, "SQ" },
         };
 
-        private DicomElement Values(int group, int element, int index, out string[] values)
-        {
-            DicomElement el = Find(group, element);
-            values = el == null || el.items != null ? null : el.Values();
-            return el;
-        }
-
         public bool GetS(int group, int element, ref string value) { return GetS(group, element, -1, ref value); }
 
         /// <summary>index &lt; 0: the whole value; else the index-th of the backslash-separated values</summary>
         public bool GetS(int group, int element, int index, ref string value)
         {
-            string[] v;
-            DicomElement el = Values(group, element, index, out v);
+            DicomElement el = Find(group, element);
+            string[] v = el == null || el.items != null ? null : el.Values();
             value = "";
             if (v == null || (index >= 0 && index >= v.Length))
                 return false;
