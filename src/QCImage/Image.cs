@@ -2092,9 +2092,11 @@ namespace QCImage
                     fixed (byte* p1 = this.m_databuffer)
                     {
                         byte* buf = p1;
-                        byte bytey = buf[y*m_width+x];
-                        byte bytecb = buf[y*m_width+m_width*m_height+x];
-                        byte bytecr = buf[y*m_width+2*m_width*m_height+x];
+                        int at = (interlaced == true) ? (y*m_width+x)*3 : y*m_width+x;
+                        int plane = (interlaced == true) ? 1 : m_width*m_height;
+                        byte bytey = buf[at];
+                        byte bytecb = buf[at+plane];
+                        byte bytecr = buf[at+2*plane];
                         int y1 = (int)bytey;
                         int cb = (int)(bytecb - 128);
                         int cr = (int)(bytecr - 128);
