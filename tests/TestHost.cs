@@ -3,6 +3,9 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 
+// Viewports are Windows Forms controls sharing static tables: one test at a time
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace QCImage.Tests
 {
     /// <summary>
