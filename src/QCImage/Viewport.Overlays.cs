@@ -375,6 +375,81 @@ namespace QCImage
 				p2Clone.Dispose();
 			}
 
+			internal float h_spacing;
+			internal float v_spacing;
+
+			/// <summary>
+			/// Reads the pixel spacing once: imager spacing, pixel spacing, then the per-frame pixel measures.
+			/// </summary>
+			internal void ReadSpacing(DicomObject DO)
+			{
+				string str = null;
+
+				if(h_spacing == 0 || v_spacing == 0)
+				{
+					try
+					{
+						if (DO.GetS(0x018, 0x1164, 0, ref str))
+						{
+							h_spacing = Image.atof(str);
+						}
+						if (DO.GetS(0x0018, 0x1164, 1, ref str))
+						{
+							v_spacing = Image.atof(str);
+						}
+					}
+					catch
+					{
+					}
+					if (h_spacing == 0 && v_spacing == 0)
+					{
+						if (DO.GetS(0x0028, 0x0030, 0, ref str))
+						{
+							h_spacing = Image.atof(str);
+						}
+						if (DO.GetS(0x0028, 0x0030, 1, ref str))
+						{
+							v_spacing = Image.atof(str);
+						}
+					}
+					if (h_spacing == 0 && v_spacing == 0)
+					{
+						TagValue tv1 = DO.GetVR(0x5200, 0x9230);
+
+						if (tv1 != null)
+						{
+							Tag temp1 = tv1.GetValue();
+							
+							if (temp1.Value is DicomObject)
+							{
+								DicomObject DO1 = temp1.Value as DicomObject;
+
+								TagValue tv2 = DO1.GetVR(0x0028, 0x9110);
+
+								if (tv2 != null)
+								{
+									Tag temp2 = tv2.GetValue();
+                
+									if (temp2.Value is DicomObject)
+									{
+										DicomObject DO2 = temp2.Value as DicomObject;
+
+										if (DO2.GetS(0x0028, 0x0030, 0, ref str))
+										{
+											h_spacing = Image.atof(str);
+										}
+										if (DO2.GetS(0x0028, 0x0030, 1, ref str))
+										{
+											v_spacing = Image.atof(str);
+										}
+									}
+								}
+							}
+						}
+					}
+				}
+			}
+
 			public virtual void Draw(Graphics g, Viewport v, Font f, int cell_index) {}
 		}
 		/// <summary>
@@ -766,9 +841,6 @@ namespace QCImage
 
 		public class LineOverlay : Overlay
 		{
-			float h_spacing;
-			float v_spacing;
-
 			public Rectangle TextRect;
 
 			string m_Text = "";
@@ -779,69 +851,7 @@ namespace QCImage
 
 				try
 				{
-					if(h_spacing == 0 || v_spacing == 0)
-					{
-						try
-						{
-							if (DO.GetS(0x018, 0x1164, 0, ref str))
-							{
-								h_spacing = Image.atof(str);
-							}
-							if (DO.GetS(0x0018, 0x1164, 1, ref str))
-							{
-								v_spacing = Image.atof(str);
-							}
-						}
-						catch
-						{
-						}
-						if (h_spacing == 0 && v_spacing == 0)
-						{
-							if (DO.GetS(0x0028, 0x0030, 0, ref str))
-							{
-								h_spacing = Image.atof(str);
-							}
-							if (DO.GetS(0x0028, 0x0030, 1, ref str))
-							{
-								v_spacing = Image.atof(str);
-							}
-						}
-						if (h_spacing == 0 && v_spacing == 0)
-						{
-							TagValue tv1 = DO.GetVR(0x5200, 0x9230);
-
-							if (tv1 != null)
-							{
-								Tag temp1 = tv1.GetValue();
-								
-								if (temp1.Value is DicomObject)
-								{
-									DicomObject DO1 = temp1.Value as DicomObject;
-
-									TagValue tv2 = DO1.GetVR(0x0028, 0x9110);
-
-									if (tv2 != null)
-									{
-										Tag temp2 = tv2.GetValue();
-                
-										if (temp2.Value is DicomObject)
-										{
-											DicomObject DO2 = temp2.Value as DicomObject;
-
-											if (DO2.GetS(0x0028, 0x0030, 0, ref str))
-											{
-												h_spacing = Image.atof(str);
-											}
-											if (DO2.GetS(0x0028, 0x0030, 1, ref str))
-											{
-												v_spacing = Image.atof(str);
-											}
-										}
-									}
-								}
-							}
-						}
-					}
+					ReadSpacing(DO);
                     
 					if(h_spacing == 0 || v_spacing == 0)
 					{
@@ -933,7 +943,59 @@ namespace QCImage
 		{
 			public Point ip3 = Point.Empty;
 
-			public override void Draw(Graphics g, Viewport v, Font f, int cell_index) { throw new NotImplementedException("#5"); }
+			/// <summary>
+			/// Angle in degrees (0 to 180) between the vectors a1-a2 and b1-b2, in mm where the image has a pixel spacing.
+			/// </summary>
+			internal static double GetAngle(Overlay o, Point a1, Point a2, Point b1, Point b2)
+			{
+				float h = 1, v = 1;
+				if (o.h_spacing != 0 && o.v_spacing != 0)
+				{
+					h = o.h_spacing;
+					v = o.v_spacing;
+				}
+				double x1 = (a2.X - a1.X) * h, y1 = (a2.Y - a1.Y) * v;
+				double x2 = (b2.X - b1.X) * h, y2 = (b2.Y - b1.Y) * v;
+				return Math.Abs(Math.Atan2(x1 * y2 - y1 * x2, x1 * x2 + y1 * y2)) * 180 / Math.PI;
+			}
+
+			public string GetText(DicomObject DO)
+			{
+				ReadSpacing(DO);
+				return GetAngle(this, ip2, ip1, ip2, ip3).ToString("0.0") + "\u00B0";
+			}
+
+			public override void Draw(Graphics g, Viewport v, Font f, int cell_index)
+			{
+				Pen inner_pen = Pens.Black, outer_pen = Pens.White;
+				Brush inner_brush = Brushes.Black, outer_brush = Brushes.White;
+
+				if (selected)
+				{
+					inner_pen = outer_pen = Pens.Yellow;
+					inner_brush = Brushes.Transparent;
+					outer_brush = Brushes.Yellow;
+				}
+
+				try
+				{
+					Point p1 = v.ImageToDisplay(ip1, cell_index);
+					DrawEndPt(g, inner_pen, outer_pen, p1);
+					if (ip2 == Point.Empty) return;
+
+					Point p2 = v.ImageToDisplay(ip2, cell_index);
+					DrawEndPt(g, inner_pen, outer_pen, p2);
+					DrawLine(g, inner_pen, outer_pen, p1, p2);
+					if (ip3 == Point.Empty) return;
+
+					Point p3 = v.ImageToDisplay(ip3, cell_index);
+					DrawEndPt(g, inner_pen, outer_pen, p3);
+					DrawLine(g, inner_pen, outer_pen, p2, p3);
+
+					DrawString(GetText(v.get_cell_image(cell_index).DO), g, f, inner_brush, outer_brush, new PointF(p2.X + 5, p2.Y + 5));
+				}
+				catch{}
+			}
 		}
 
 		public class CobbAngleOverlay : Overlay
@@ -941,11 +1003,114 @@ namespace QCImage
 			public Point ip3 = Point.Empty;
 			public Point ip4 = Point.Empty;
 
-			public override void Draw(Graphics g, Viewport v, Font f, int cell_index) { throw new NotImplementedException("#5"); }
+			public string GetText(DicomObject DO)
+			{
+				ReadSpacing(DO);
+				double angle = AngleOverlay.GetAngle(this, ip1, ip2, ip3, ip4);
+				return Math.Min(angle, 180 - angle).ToString("0.0") + "\u00B0";
+			}
+
+			public override void Draw(Graphics g, Viewport v, Font f, int cell_index)
+			{
+				Pen inner_pen = Pens.Black, outer_pen = Pens.White;
+				Brush inner_brush = Brushes.Black, outer_brush = Brushes.White;
+
+				if (selected)
+				{
+					inner_pen = outer_pen = Pens.Yellow;
+					inner_brush = Brushes.Transparent;
+					outer_brush = Brushes.Yellow;
+				}
+
+				try
+				{
+					Point p1 = v.ImageToDisplay(ip1, cell_index);
+					DrawEndPt(g, inner_pen, outer_pen, p1);
+					if (ip2 == Point.Empty) return;
+
+					Point p2 = v.ImageToDisplay(ip2, cell_index);
+					DrawEndPt(g, inner_pen, outer_pen, p2);
+					DrawLine(g, inner_pen, outer_pen, p1, p2);
+					if (ip3 == Point.Empty) return;
+
+					Point p3 = v.ImageToDisplay(ip3, cell_index);
+					DrawEndPt(g, inner_pen, outer_pen, p3);
+					if (ip4 == Point.Empty) return;
+
+					Point p4 = v.ImageToDisplay(ip4, cell_index);
+					DrawEndPt(g, inner_pen, outer_pen, p4);
+					DrawLine(g, inner_pen, outer_pen, p3, p4);
+
+					Point m1 = new Point((p1.X + p2.X) / 2, (p1.Y + p2.Y) / 2);
+					Point m2 = new Point((p3.X + p4.X) / 2, (p3.Y + p4.Y) / 2);
+					DrawDotLine(g, inner_pen, outer_pen, m1, m2);
+
+					DrawString(GetText(v.get_cell_image(cell_index).DO), g, f, inner_brush, outer_brush, new PointF((m1.X + m2.X) / 2.0f + 5, (m1.Y + m2.Y) / 2.0f));
+				}
+				catch{}
+			}
 		}
 
 		public class ROIOverlay : Overlay
 		{
-			public override void Draw(Graphics g, Viewport v, Font f, int cell_index) { throw new NotImplementedException("#5"); }
+			/// <summary>
+			/// Mean and standard deviation of the image values inside the ellipse inscribed in ip1-ip2, and its area.
+			/// </summary>
+			public string GetText(Image img)
+			{
+				ReadSpacing(img.DO);
+				double cx = (ip1.X + ip2.X) / 2.0, cy = (ip1.Y + ip2.Y) / 2.0;
+				double rx = Math.Abs(ip2.X - ip1.X) / 2.0, ry = Math.Abs(ip2.Y - ip1.Y) / 2.0;
+				double sum = 0, sum2 = 0;
+				int count = 0;
+
+				for (int y = Math.Max(0, (int)(cy - ry)); y <= Math.Min(img.m_height - 1, cy + ry); y++)
+				{
+					for (int x = Math.Max(0, (int)(cx - rx)); x <= Math.Min(img.m_width - 1, cx + rx); x++)
+					{
+						if (Math.Pow((x - cx) / rx, 2) + Math.Pow((y - cy) / ry, 2) > 1)
+							continue;
+						double value = Image.atof(img.GetPixelValue(x, y));
+						sum += value;
+						sum2 += value * value;
+						count++;
+					}
+				}
+
+				double mean = sum / count;
+				double sd = Math.Sqrt(Math.Max(0, sum2 / count - mean * mean));
+				string area = (Math.PI * rx * ry).ToString("0") + " " + Viewport.mLocalizer.Format("pixels");
+				if (h_spacing != 0 && v_spacing != 0)
+					area = (Math.PI * rx * ry * h_spacing * v_spacing).ToString("0.0") + " mm\u00B2";
+
+				return "Mean " + mean.ToString("0.0") + "\nSD " + sd.ToString("0.0") + "\n" + area;
+			}
+
+			public override void Draw(Graphics g, Viewport v, Font f, int cell_index)
+			{
+				Pen inner_pen = Pens.Black, outer_pen = Pens.White;
+				Brush inner_brush = Brushes.Black, outer_brush = Brushes.White;
+
+				if (selected)
+				{
+					inner_pen = outer_pen = Pens.Yellow;
+					inner_brush = Brushes.Transparent;
+					outer_brush = Brushes.Yellow;
+				}
+
+				try
+				{
+					if (ip2 == Point.Empty) return;
+
+					Point p1 = v.ImageToDisplay(ip1, cell_index);
+					Point p2 = v.ImageToDisplay(ip2, cell_index);
+					Rectangle r = Rectangle.FromLTRB(Math.Min(p1.X, p2.X), Math.Min(p1.Y, p2.Y), Math.Max(p1.X, p2.X), Math.Max(p1.Y, p2.Y));
+
+					g.DrawEllipse(outer_pen, r);
+					g.DrawEllipse(inner_pen, new Rectangle(r.X - 1, r.Y - 1, r.Width, r.Height));
+					DrawString(GetText(v.get_cell_image(cell_index)), g, f, inner_brush, outer_brush, new PointF(r.Right + 5, r.Top));
+				}
+				catch{}
+			}
 		}
 }

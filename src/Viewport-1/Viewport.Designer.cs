@@ -172,27 +172,90 @@ namespace QCImage
                     LocalizeMenuItems(((ToolStripMenuItem)item).DropDownItems);
             }
         }
-        private void resetToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void windowLevelToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void zoomToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void panToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void cineToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void measureLineToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void measurePtToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void measureAngleToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void measureCobbAngleToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void measureROIToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void maskToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void shutterToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void reassignToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void rotate90ToolStripMenuItem_Click_1(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void rotate270ToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void rotate180ToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void flipToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void flipVerticalToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void invertColorToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void toggleTextToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void toggleScoutToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
+        private void resetToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            Reset();
+        }
+        private void windowLevelToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            tool = ToolType.TOOL_WL;
+        }
+        private void zoomToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            tool = ToolType.TOOL_ZOOM;
+        }
+        private void panToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            tool = ToolType.TOOL_PAN;
+        }
+        private void cineToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            Cine();
+        }
+        private void measureLineToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            tool = ToolType.TOOL_MEASURE_LINE;
+        }
+        private void measurePtToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            tool = ToolType.TOOL_MEASURE_POINT;
+        }
+        private void measureAngleToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            tool = ToolType.TOOL_MEASURE_ANGLE;
+        }
+        private void measureCobbAngleToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            tool = ToolType.TOOL_MEASURE_COBBANGLE;
+        }
+        private void measureROIToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            tool = ToolType.TOOL_MEASURE_ROI;
+        }
+        private void maskToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            tool = ToolType.TOOL_MASK;
+        }
+        private void shutterToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            tool = ToolType.TOOL_SHUTTER;
+        }
+        private void reassignToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            tool = ToolType.TOOL_REASSIGN;
+        }
+        private void rotate90ToolStripMenuItem_Click_1(object sender, EventArgs e)
+        {
+            transform = RotateFlipType.Rotate90FlipNone;
+        }
+        private void rotate270ToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            transform = RotateFlipType.Rotate270FlipNone;
+        }
+        private void rotate180ToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            transform = RotateFlipType.Rotate180FlipNone;
+        }
+        private void flipToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            transform = RotateFlipType.RotateNoneFlipX;
+        }
+        private void flipVerticalToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            transform = RotateFlipType.Rotate180FlipX;
+        }
+        private void invertColorToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            Invert();
+        }
+        private void toggleTextToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            Viewport_KeyDown(this, new KeyEventArgs(Keys.A));
+        }
+        private void toggleScoutToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            Viewport_KeyDown(this, new KeyEventArgs(Keys.S));
+        }
         private void deleteImageToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
         private void copySeriesToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
         private void deleteSeriesToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }

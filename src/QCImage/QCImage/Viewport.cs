@@ -254,11 +254,115 @@ namespace QCImage
             }
         }
 
-        public void ScrollImages(int delta, bool loop) { throw new NotImplementedException("#4"); }
+        public void ScrollImages(int delta, bool loop)
+        {
+            int new_index = index - delta;
+            if (loop)
+                new_index = (new_index % imgs.Count + imgs.Count) % imgs.Count;
+            else
+                new_index = Math.Max(0, Math.Min(new_index, (imgs.Count - 1) / cells.Length * cells.Length));
+            ReplaceImage(new_index);
+        }
 
-        void Viewport_MouseWheel(object sender, MouseEventArgs e) { throw new NotImplementedException("#4"); }
+        void Viewport_MouseWheel(object sender, MouseEventArgs e)
+        {
+            ScrollImages(e.Delta / 120, false);
+        }
 
-        void Viewport_MouseMove(object sender, MouseEventArgs e) { throw new NotImplementedException("#4"); }
+        void Viewport_MouseMove(object sender, MouseEventArgs e)
+        {
+            int n = get_cell_index(e.Location);
+            if (current_index >= 0) n = current_index;
+            Image im = get_cell_image(n);
+            int dx = e.X - lastpos.X, dy = e.Y - lastpos.Y;
+            try
+            {
+                if (edit_lo != null)
+                {
+                    // the overlay being drawn follows the mouse: the point it waits for, by its current_point
+                    Point pt = DisplayToImage(e.Location, n);
+                    if (edit_lo is AngleOverlay && edit_lo.current_point == 3)
+                        ((AngleOverlay)edit_lo).ip3 = pt;
+                    else if (edit_lo is CobbAngleOverlay && edit_lo.current_point == 3)
+                        ((CobbAngleOverlay)edit_lo).ip3 = pt;
+                    else if (edit_lo is CobbAngleOverlay && edit_lo.current_point == 4)
+                        ((CobbAngleOverlay)edit_lo).ip4 = pt;
+                    else
+                        edit_lo.ip2 = pt;
+                }
+                else if (e.Button == MouseButtons.Left && im != null)
+                {
+                    switch (tool)
+                    {
+                        case ToolType.TOOL_WL:
+                            im.SetPresentation(this);
+                            im.GetBitmap(im.m_window + dx, im.m_level + dy, true, Size);
+                            if (wlChanged != null) wlChanged(this, im.m_window, im.m_level);
+                            break;
+                        case ToolType.TOOL_ZOOM:
+                            zoom_factor *= (float)Math.Pow(1.01, -dy);
+                            for (int i = 0; i < cells.Length; i++)
+                                cells[i] = new Rectangle();
+                            break;
+                        case ToolType.TOOL_PAN:
+                            cells[n].Offset(dx, dy);
+                            break;
+                        case ToolType.TOOL_MEASURE_POINT:
+                            Point ipt = DisplayToImage(e.Location, n);
+                            if (ttp != null) ttp.Show(im.GetPixelValue(ipt.X, ipt.Y), this, e.X + 10, e.Y + 10);
+                            break;
+                        case ToolType.TOOL_GLIFF:
+                            if (im.m_FocusedWidget != null)
+                                im.m_FocusedWidget.user_data = DisplayToImage(new Point(im.m_FocusedWidget.Location.X + dx, im.m_FocusedWidget.Location.Y + dy), n);
+                            break;
+                        case ToolType.TOOL_REASSIGN:
+                            DoDragDrop(im, DragDropEffects.Copy | DragDropEffects.Move);
+                            break;
+                    }
+                }
+                else if (e.Button == MouseButtons.None)
+                {
+                    // a measurement or box overlay under the pointer becomes selected
+                    bool found = false;
+                    Pen near = new Pen(Color.Black, 7);
+                    for (int i = 0; i < cells.Length; i++)
+                    {
+                        Image ci = get_cell_image(i);
+                        if (ci == null) continue;
+                        ArrayList overlays = new ArrayList(ci.MeasureOverlays);
+                        overlays.AddRange(ci.BoxOverlays);
+                        foreach (Overlay o in overlays)
+                        {
+                            GraphicsPath gp = new GraphicsPath();
+                            Point p1 = ImageToDisplay(o.ip1, i), p2 = ImageToDisplay(o.ip2, i);
+                            Rectangle r = Rectangle.FromLTRB(Math.Min(p1.X, p2.X), Math.Min(p1.Y, p2.Y), Math.Max(p1.X, p2.X), Math.Max(p1.Y, p2.Y));
+                            if (o is ROIOverlay)
+                                gp.AddEllipse(r);
+                            else if (o is BoxOverlay)
+                                gp.AddRectangle(r);
+                            else
+                                gp.AddLine(p1, p2);
+                            if (o is AngleOverlay)
+                                gp.AddLine(p2, ImageToDisplay(((AngleOverlay)o).ip3, i));
+                            if (o is CobbAngleOverlay)
+                            {
+                                gp.StartFigure();
+                                gp.AddLine(ImageToDisplay(((CobbAngleOverlay)o).ip3, i), ImageToDisplay(((CobbAngleOverlay)o).ip4, i));
+                            }
+                            o.selected = !found && i == n && gp.IsOutlineVisible(e.Location, near);
+                            found |= o.selected;
+                            gp.Dispose();
+                        }
+                    }
+                    near.Dispose();
+                }
+            }
+            catch { }
+            lastpos = e.Location;
+            if (VPMouseMoved != null)
+                VPMouseMoved(sender, e);
+            Invalidate();
+        }
 
         private void ApllyWindowLevelToAllSlices(Image curimg)
         {
