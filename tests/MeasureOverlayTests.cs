@@ -1,0 +1,83 @@
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
+using QCImage;
+using Xunit;
+
+namespace QCImage.Tests
+{
+    /// <summary>
+    /// The angle, Cobb angle and ROI tools, drawn with the mouse on a 64x64 CT (ct1.dcm) or on uniform.dcm
+    /// (16x16 CT, every pixel 1100 with intercept -1024, pixel spacing 0.5\0.5; made with dcmtk's dump2dcm),
+    /// each shown in a 256x256 viewport.
+    /// </summary>
+    public class MeasureOverlayTests
+    {
+        public MeasureOverlayTests()
+        {
+            TestHost.Install();
+        }
+
+        [Fact]
+        public void ThreeClicksDrawARightAngle()
+        {
+            using (TestViewport v = TestViewport.Load("ct1.dcm"))
+            {
+                v.Key(Keys.V);
+                v.Click(40, 100);
+                v.Click(100, 100);
+                v.Click(100, 40);
+                AngleOverlay ao = (AngleOverlay)v.img.MeasureOverlays.Cast<object>().Single();
+                Assert.Equal(new[] { new Point(10, 25), new Point(25, 25), new Point(25, 10) }, new[] { ao.ip1, ao.ip2, ao.ip3 });
+                Assert.Null(v.edit_lo);
+                Assert.Equal("90.0\u00B0", ao.GetText(v.img.DO));
+            }
+        }
+
+        [Theory]
+        [InlineData(40, 160, 144, 220)]
+        [InlineData(144, 220, 40, 160)]
+        public void FourClicksDrawTheCobbAngleOfTwoLinesThirtyDegreesApart(int x3, int y3, int x4, int y4)
+        {
+            using (TestViewport v = TestViewport.Load("ct1.dcm"))
+            {
+                v.Key(Keys.B);
+                v.Click(40, 40);
+                v.Click(200, 40);
+                v.Click(x3, y3);
+                v.Click(x4, y4);
+                CobbAngleOverlay co = (CobbAngleOverlay)v.img.MeasureOverlays.Cast<object>().Single();
+                Assert.Equal(new[] { new Point(10, 10), new Point(50, 10), new Point(x3 / 4, y3 / 4), new Point(x4 / 4, y4 / 4) },
+                    new[] { co.ip1, co.ip2, co.ip3, co.ip4 });
+                Assert.Null(v.edit_lo);
+                Assert.Equal("30.0\u00B0", co.GetText(v.img.DO));
+            }
+        }
+
+        [Fact]
+        public void ADraggedRoiShowsTheMeanSdAndAreaOfAUniformRegion()
+        {
+            using (TestViewport v = TestViewport.Load("uniform.dcm"))
+            {
+                v.Key(Keys.O);
+                v.Drag(64, 64, 192, 192);
+                ROIOverlay ro = (ROIOverlay)v.img.MeasureOverlays.Cast<object>().Single();
+                Assert.Equal(new[] { new Point(4, 4), new Point(12, 12) }, new[] { ro.ip1, ro.ip2 });
+                Assert.Equal("Mean 76.0\nSD 0.0\n12.6 mm\u00B2", ro.GetText(v.img));
+            }
+        }
+
+        [Fact]
+        public void ATooSmallRoiIsDiscarded()
+        {
+            using (TestViewport v = TestViewport.Load("uniform.dcm"))
+            {
+                v.Key(Keys.O);
+                v.Click(64, 64);
+                v.Click(80, 80);
+                Assert.Empty(v.img.MeasureOverlays);
+                Assert.Null(v.edit_lo);
+            }
+        }
+    }
+}

@@ -1,0 +1,202 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
+using QCImage;
+using Xunit;
+
+namespace QCImage.Tests
+{
+    /// <summary>
+    /// A Viewport as a host shows it (256x256, one cell), with the mouse and keys a user uses on it.
+    /// </summary>
+    public class TestViewport : Viewport
+    {
+        public TestViewport() : base(new Size(256, 256), true) { }
+
+        public static TestViewport Load(params string[] fixtures)
+        {
+            TestViewport v = new TestViewport();
+            v.Init(fixtures.Select(TestHost.Fixture).ToArray(), null);
+            v.ContinueLoading();
+            DateTime until = DateTime.Now.AddSeconds(20);
+            while (v.imgs.Cast<QCImage.Image>().Any(i => !i.IsLoaded()) && DateTime.Now < until)
+                Pump(50);
+            v.Paint();
+            return v;
+        }
+
+        public static void Pump(int ms)
+        {
+            DateTime until = DateTime.Now.AddMilliseconds(ms);
+            while (DateTime.Now < until)
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(5);
+            }
+        }
+
+        /// <summary>Paints the viewport as the screen would (this lays out its cells).</summary>
+        public void Paint()
+        {
+            using (Bitmap bm = new Bitmap(Width, Height))
+            using (Graphics g = Graphics.FromImage(bm))
+                Viewport_Paint(this, new PaintEventArgs(g, ClientRectangle));
+        }
+
+        public void Down(int x, int y) { OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)); }
+        public void Move(int x, int y, MouseButtons b) { OnMouseMove(new MouseEventArgs(b, 0, x, y, 0)); }
+        public void Up(int x, int y) { OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)); }
+        public void Drag(int x1, int y1, int x2, int y2) { Down(x1, y1); Move(x2, y2, MouseButtons.Left); Up(x2, y2); }
+        public void Click(int x, int y) { Move(x, y, MouseButtons.None); Down(x, y); Up(x, y); }
+        public void Key(Keys k) { OnKeyDown(new KeyEventArgs(k)); }
+        public void Wheel(int delta) { OnMouseWheel(new MouseEventArgs(MouseButtons.None, 0, 128, 128, delta)); }
+        public void Menu(string name) { TestHost.MenuItem(this, name).PerformClick(); }
+    }
+
+    public class ViewportInteractionTests
+    {
+        public ViewportInteractionTests()
+        {
+            TestHost.Install();
+        }
+
+        [Fact]
+        public void KeysAndWheelMoveThroughTheSeriesAndStopAtItsEnds()
+        {
+            using (TestViewport v = TestViewport.Load("ct1.dcm", "ct2.dcm", "ct3.dcm"))
+            {
+                List<int> seen = new List<int>();
+                Action<Keys> key = k => { v.Key(k); seen.Add(v.index); };
+                Action<int> wheel = d => { v.Wheel(d); seen.Add(v.index); };
+                key(Keys.Down); wheel(-120); key(Keys.Down); wheel(-120);
+                key(Keys.Up); wheel(120); wheel(120); key(Keys.End); key(Keys.PageUp); key(Keys.PageDown); key(Keys.Home);
+                Assert.Equal(new[] { 1, 2, 2, 2, 1, 0, 0, 2, 1, 2, 0 }, seen);
+                Assert.Same(v.imgs[0], v.img);
+            }
+        }
+
+        [Fact]
+        public void CineWrapsFromTheLastImageToTheFirst()
+        {
+            using (TestViewport v = TestViewport.Load("ct1.dcm", "ct2.dcm", "ct3.dcm"))
+            {
+                List<int> seen = new List<int>();
+                v.VPindexChanged += s => seen.Add(v.index);
+                v.Key(Keys.End);
+                v.Key(Keys.C);
+                TestViewport.Pump(500);
+                v.Key(Keys.C);
+                Assert.False(v.cine);
+                Assert.Equal(new[] { 2, 0, 1, 2, 0 }, seen.Take(5));
+            }
+        }
+
+        [Fact]
+        public void AWindowLevelDragChangesTheWindowAndLevelOfAllImages()
+        {
+            using (TestViewport v = TestViewport.Load("ct1.dcm", "ct2.dcm", "ct3.dcm"))
+            {
+                int told = 0;
+                v.wlChanged += (s, w, l) => told++;
+                int window = v.img.m_window, level = v.img.m_level;
+                v.Drag(100, 100, 130, 90);
+                Assert.True(told > 0);
+                foreach (QCImage.Image im in v.imgs)
+                {
+                    im.SetPresentation(v);
+                    Assert.Equal(window + 30, im.m_window);
+                    Assert.Equal(level - 10, im.m_level);
+                }
+            }
+        }
+
+        [Fact]
+        public void ZoomDragUpEnlargesThePictureAndPanMovesIt()
+        {
+            using (TestViewport v = TestViewport.Load("ct1.dcm"))
+            {
+                Assert.Equal(new Rectangle(0, 0, 256, 256), v.cells[0]);
+                v.Menu("Zoom");
+                Assert.Equal(Viewport.ToolType.TOOL_ZOOM, v.tool);
+                v.Drag(128, 128, 128, 78);
+                v.Paint();
+                Rectangle zoomed = v.cells[0];
+                Assert.True(zoomed.Width > 256 && zoomed.Height > 256);
+
+                v.Menu("Pan");
+                v.Drag(100, 100, 120, 90);
+                Assert.Equal(new Point(zoomed.X + 20, zoomed.Y - 10), v.cells[0].Location);
+                Assert.Equal(zoomed.Size, v.cells[0].Size);
+            }
+        }
+
+        [Fact]
+        public void RotateAndFlipTurnThePictureAndItsLabelsAndResetRestoresAll()
+        {
+            using (TestViewport v = TestViewport.Load("ct1.dcm"))
+            {
+                QCImage.Image im = v.img;
+                Assert.Equal("R", im.orientation.LeftLabel);
+                Assert.Equal("A", im.orientation.TopLabel);
+
+                v.Menu("Rotate Right 90");
+                Assert.Equal(RotateFlipType.Rotate90FlipNone, im.m_transform);
+                Assert.Equal("P", im.orientation.LeftLabel);
+                Assert.Equal("R", im.orientation.TopLabel);
+
+                v.Menu("Flip Horizontal");
+                Assert.Equal(RotateFlipType.Rotate90FlipX, im.m_transform);
+                Assert.Equal("A", im.orientation.LeftLabel);
+
+                v.Menu("Invert");
+                Assert.True(im.m_invert);
+
+                v.Menu("Reset");
+                Assert.Equal(RotateFlipType.RotateNoneFlipNone, im.m_transform);
+                Assert.Equal("R", im.orientation.LeftLabel);
+                Assert.Equal("A", im.orientation.TopLabel);
+                Assert.False(im.m_invert);
+            }
+        }
+
+        [Fact]
+        public void TextAndScoutMenuItemsToggleAsTheKeysDo()
+        {
+            using (TestViewport v = TestViewport.Load("ct1.dcm"))
+            {
+                int told = 0;
+                v.VPScoutValue += s => told++;
+                v.Menu("Text On/Off");
+                Assert.False(v.DrawTextOverlays);
+                v.Key(Keys.A);
+                Assert.True(v.DrawTextOverlays);
+                v.Menu("Scout On/Off");
+                Assert.True(v.DrawScoutLine);
+                Assert.Equal(1, told);
+            }
+        }
+
+        [Fact]
+        public void HoveringAMeasurementSelectsItAndMovingAwayDeselectsIt()
+        {
+            using (TestViewport v = TestViewport.Load("ct1.dcm"))
+            {
+                int moved = 0;
+                v.VPMouseMoved += (s, e) => moved++;
+                v.Key(Keys.M);
+                v.Drag(40, 40, 200, 40);
+                Overlay line = (Overlay)v.img.MeasureOverlays.Cast<object>().Single();
+                Assert.Equal(new Point(50, 10), line.ip2);
+                Assert.Null(v.edit_lo);
+
+                v.Move(120, 42, MouseButtons.None);
+                Assert.True(line.selected);
+                v.Move(120, 100, MouseButtons.None);
+                Assert.False(line.selected);
+                Assert.Equal(3, moved);
+            }
+        }
+    }
+}
