@@ -21,12 +21,12 @@ namespace QCImage.Tests
         [Fact]
         public void ThreeClicksDrawARightAngle()
         {
-            using (TestViewport v = TestViewport.Load("ct1.dcm"))
+            using (Viewport v = User.Load("ct1.dcm"))
             {
                 v.Key(Keys.V);
-                v.Click(40, 100);
-                v.Click(100, 100);
-                v.Click(100, 40);
+                v.ClickAt(40, 100);
+                v.ClickAt(100, 100);
+                v.ClickAt(100, 40);
                 AngleOverlay ao = (AngleOverlay)v.img.MeasureOverlays.Cast<object>().Single();
                 Assert.Equal(new[] { new Point(10, 25), new Point(25, 25), new Point(25, 10) }, new[] { ao.ip1, ao.ip2, ao.ip3 });
                 Assert.Null(v.edit_lo);
@@ -39,13 +39,13 @@ namespace QCImage.Tests
         [InlineData(144, 220, 40, 160)]
         public void FourClicksDrawTheCobbAngleOfTwoLinesThirtyDegreesApart(int x3, int y3, int x4, int y4)
         {
-            using (TestViewport v = TestViewport.Load("ct1.dcm"))
+            using (Viewport v = User.Load("ct1.dcm"))
             {
                 v.Key(Keys.B);
-                v.Click(40, 40);
-                v.Click(200, 40);
-                v.Click(x3, y3);
-                v.Click(x4, y4);
+                v.ClickAt(40, 40);
+                v.ClickAt(200, 40);
+                v.ClickAt(x3, y3);
+                v.ClickAt(x4, y4);
                 CobbAngleOverlay co = (CobbAngleOverlay)v.img.MeasureOverlays.Cast<object>().Single();
                 Assert.Equal(new[] { new Point(10, 10), new Point(50, 10), new Point(x3 / 4, y3 / 4), new Point(x4 / 4, y4 / 4) },
                     new[] { co.ip1, co.ip2, co.ip3, co.ip4 });
@@ -57,7 +57,7 @@ namespace QCImage.Tests
         [Fact]
         public void ADraggedRoiShowsTheMeanSdAndAreaOfAUniformRegion()
         {
-            using (TestViewport v = TestViewport.Load("uniform.dcm"))
+            using (Viewport v = User.Load("uniform.dcm"))
             {
                 v.Key(Keys.O);
                 v.Drag(64, 64, 192, 192);
@@ -70,11 +70,11 @@ namespace QCImage.Tests
         [Fact]
         public void ATooSmallRoiIsDiscarded()
         {
-            using (TestViewport v = TestViewport.Load("uniform.dcm"))
+            using (Viewport v = User.Load("uniform.dcm"))
             {
                 v.Key(Keys.O);
-                v.Click(64, 64);
-                v.Click(80, 80);
+                v.ClickAt(64, 64);
+                v.ClickAt(80, 80);
                 Assert.Empty(v.img.MeasureOverlays);
                 Assert.Null(v.edit_lo);
             }

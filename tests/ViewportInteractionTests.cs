@@ -2,28 +2,31 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using QCImage;
 using Xunit;
 
+// libgdiplus (pango) crashes when two tests measure or draw text at once: run the tests one after another
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace QCImage.Tests
 {
     /// <summary>
-    /// A Viewport as a host shows it (256x256, one cell), with the mouse and keys a user uses on it.
+    /// A Viewport as a host shows it (256x256, one cell), with the mouse and keys a user uses on it
+    /// (a subclass would not do: the Viewport loads its cursors from the assembly of its own type).
     /// </summary>
-    public class TestViewport : Viewport
+    public static class User
     {
-        public TestViewport() : base(new Size(256, 256), true) { }
-
-        public static TestViewport Load(params string[] fixtures)
+        public static Viewport Load(params string[] fixtures)
         {
-            TestViewport v = new TestViewport();
+            Viewport v = new Viewport(new Size(256, 256), true);
             v.Init(fixtures.Select(TestHost.Fixture).ToArray(), null);
             v.ContinueLoading();
             DateTime until = DateTime.Now.AddSeconds(20);
-            while (v.imgs.Cast<QCImage.Image>().Any(i => !i.IsLoaded()) && DateTime.Now < until)
+            while (v.isLoadingPending() && DateTime.Now < until)
                 Pump(50);
-            v.Paint();
+            v.Repaint();
             return v;
         }
 
@@ -38,21 +41,26 @@ namespace QCImage.Tests
         }
 
         /// <summary>Paints the viewport as the screen would (this lays out its cells).</summary>
-        public void Paint()
+        public static void Repaint(this Viewport v)
         {
-            using (Bitmap bm = new Bitmap(Width, Height))
+            using (Bitmap bm = new Bitmap(v.Width, v.Height))
             using (Graphics g = Graphics.FromImage(bm))
-                Viewport_Paint(this, new PaintEventArgs(g, ClientRectangle));
+                v.Viewport_Paint(v, new PaintEventArgs(g, v.ClientRectangle));
         }
 
-        public void Down(int x, int y) { OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)); }
-        public void Move(int x, int y, MouseButtons b) { OnMouseMove(new MouseEventArgs(b, 0, x, y, 0)); }
-        public void Up(int x, int y) { OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)); }
-        public void Drag(int x1, int y1, int x2, int y2) { Down(x1, y1); Move(x2, y2, MouseButtons.Left); Up(x2, y2); }
-        public void Click(int x, int y) { Move(x, y, MouseButtons.None); Down(x, y); Up(x, y); }
-        public void Key(Keys k) { OnKeyDown(new KeyEventArgs(k)); }
-        public void Wheel(int delta) { OnMouseWheel(new MouseEventArgs(MouseButtons.None, 0, 128, 128, delta)); }
-        public void Menu(string name) { TestHost.MenuItem(this, name).PerformClick(); }
+        private static void Raise(Viewport v, string on, EventArgs e)
+        {
+            typeof(Control).GetMethod(on, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(v, new object[] { e });
+        }
+
+        public static void Down(this Viewport v, int x, int y) { Raise(v, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)); }
+        public static void MoveTo(this Viewport v, int x, int y, MouseButtons b) { Raise(v, "OnMouseMove", new MouseEventArgs(b, 0, x, y, 0)); }
+        public static void Up(this Viewport v, int x, int y) { Raise(v, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)); }
+        public static void Drag(this Viewport v, int x1, int y1, int x2, int y2) { v.Down(x1, y1); v.MoveTo(x2, y2, MouseButtons.Left); v.Up(x2, y2); }
+        public static void ClickAt(this Viewport v, int x, int y) { v.MoveTo(x, y, MouseButtons.None); v.Down(x, y); v.Up(x, y); }
+        public static void Key(this Viewport v, Keys k) { Raise(v, "OnKeyDown", new KeyEventArgs(k)); }
+        public static void Wheel(this Viewport v, int delta) { Raise(v, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 128, 128, delta)); }
+        public static void Menu(this Viewport v, string name) { TestHost.MenuItem(v, name).PerformClick(); }
     }
 
     public class ViewportInteractionTests
@@ -65,7 +73,7 @@ namespace QCImage.Tests
         [Fact]
         public void KeysAndWheelMoveThroughTheSeriesAndStopAtItsEnds()
         {
-            using (TestViewport v = TestViewport.Load("ct1.dcm", "ct2.dcm", "ct3.dcm"))
+            using (Viewport v = User.Load("ct1.dcm", "ct2.dcm", "ct3.dcm"))
             {
                 List<int> seen = new List<int>();
                 Action<Keys> key = k => { v.Key(k); seen.Add(v.index); };
@@ -80,13 +88,13 @@ namespace QCImage.Tests
         [Fact]
         public void CineWrapsFromTheLastImageToTheFirst()
         {
-            using (TestViewport v = TestViewport.Load("ct1.dcm", "ct2.dcm", "ct3.dcm"))
+            using (Viewport v = User.Load("ct1.dcm", "ct2.dcm", "ct3.dcm"))
             {
                 List<int> seen = new List<int>();
                 v.VPindexChanged += s => seen.Add(v.index);
                 v.Key(Keys.End);
                 v.Key(Keys.C);
-                TestViewport.Pump(500);
+                User.Pump(500);
                 v.Key(Keys.C);
                 Assert.False(v.cine);
                 Assert.Equal(new[] { 2, 0, 1, 2, 0 }, seen.Take(5));
@@ -96,7 +104,7 @@ namespace QCImage.Tests
         [Fact]
         public void AWindowLevelDragChangesTheWindowAndLevelOfAllImages()
         {
-            using (TestViewport v = TestViewport.Load("ct1.dcm", "ct2.dcm", "ct3.dcm"))
+            using (Viewport v = User.Load("ct1.dcm", "ct2.dcm", "ct3.dcm"))
             {
                 int told = 0;
                 v.wlChanged += (s, w, l) => told++;
@@ -115,13 +123,13 @@ namespace QCImage.Tests
         [Fact]
         public void ZoomDragUpEnlargesThePictureAndPanMovesIt()
         {
-            using (TestViewport v = TestViewport.Load("ct1.dcm"))
+            using (Viewport v = User.Load("ct1.dcm"))
             {
                 Assert.Equal(new Rectangle(0, 0, 256, 256), v.cells[0]);
                 v.Menu("Zoom");
                 Assert.Equal(Viewport.ToolType.TOOL_ZOOM, v.tool);
                 v.Drag(128, 128, 128, 78);
-                v.Paint();
+                v.Repaint();
                 Rectangle zoomed = v.cells[0];
                 Assert.True(zoomed.Width > 256 && zoomed.Height > 256);
 
@@ -135,7 +143,7 @@ namespace QCImage.Tests
         [Fact]
         public void RotateAndFlipTurnThePictureAndItsLabelsAndResetRestoresAll()
         {
-            using (TestViewport v = TestViewport.Load("ct1.dcm"))
+            using (Viewport v = User.Load("ct1.dcm"))
             {
                 QCImage.Image im = v.img;
                 Assert.Equal("R", im.orientation.LeftLabel);
@@ -164,7 +172,7 @@ namespace QCImage.Tests
         [Fact]
         public void TextAndScoutMenuItemsToggleAsTheKeysDo()
         {
-            using (TestViewport v = TestViewport.Load("ct1.dcm"))
+            using (Viewport v = User.Load("ct1.dcm"))
             {
                 int told = 0;
                 v.VPScoutValue += s => told++;
@@ -181,7 +189,7 @@ namespace QCImage.Tests
         [Fact]
         public void HoveringAMeasurementSelectsItAndMovingAwayDeselectsIt()
         {
-            using (TestViewport v = TestViewport.Load("ct1.dcm"))
+            using (Viewport v = User.Load("ct1.dcm"))
             {
                 int moved = 0;
                 v.VPMouseMoved += (s, e) => moved++;
@@ -191,9 +199,9 @@ namespace QCImage.Tests
                 Assert.Equal(new Point(50, 10), line.ip2);
                 Assert.Null(v.edit_lo);
 
-                v.Move(120, 42, MouseButtons.None);
+                v.MoveTo(120, 42, MouseButtons.None);
                 Assert.True(line.selected);
-                v.Move(120, 100, MouseButtons.None);
+                v.MoveTo(120, 100, MouseButtons.None);
                 Assert.False(line.selected);
                 Assert.Equal(3, moved);
             }
