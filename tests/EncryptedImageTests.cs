@@ -20,9 +20,10 @@ namespace QCImage.Tests
             TestHost.Install();
         }
 
-        private static Viewport Load(string password, string fixture)
+        private static Viewport Load(string password, string fixture, bool use_compressed = true)
         {
             Viewport v = new Viewport(new Size(256, 256), true);
+            v.use_compressed = use_compressed;
             v.Init(new[] { TestHost.Fixture(fixture) }, password);
             v.ContinueLoading();
             Wait(v);
@@ -35,9 +36,10 @@ namespace QCImage.Tests
                 Thread.Sleep(100);
         }
 
+        // cached.dcm is the ct1.dcm the fixtures were made from: read it without its cache
         private static byte[] PlainPixels()
         {
-            using (Viewport plain = Load(null, "ct1.dcm"))
+            using (Viewport plain = Load(null, "cached.dcm", false))
                 return plain.img.m_databuffer;
         }
 
