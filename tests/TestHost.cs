@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 
-// Viewports are Windows Forms controls sharing static tables: one test at a time
+// libgdiplus (pango) crashes when two tests draw text at once, and Viewports share static tables: one test at a time
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace QCImage.Tests

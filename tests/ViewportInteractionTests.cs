@@ -7,9 +7,6 @@ using System.Windows.Forms;
 using QCImage;
 using Xunit;
 
-// libgdiplus (pango) crashes when two tests measure or draw text at once: run the tests one after another
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace QCImage.Tests
 {
     /// <summary>
