@@ -27,11 +27,13 @@ namespace QCImageExample
             viewport.VPImageLoaded += sender => AssignWaveform();
             Controls.Add(viewport);
             if (files.Length > 0)
-            {
-                viewport.Init(files, password);
-                viewport.ContinueLoading();
-                AssignWaveform();
-            }
+                Load += (sender, e) =>
+                {
+                    // the viewer refreshes itself from its loading thread: start once the window exists
+                    viewport.Init(files, password);
+                    viewport.ContinueLoading();
+                    AssignWaveform();
+                };
         }
 
         private void AssignWaveform()
