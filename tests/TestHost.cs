@@ -13,11 +13,14 @@ namespace QCImage.Tests
     {
         static TestHost()
         {
-            string from = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config");
-            string to = Path.Combine(Application.StartupPath, "config");
-            Directory.CreateDirectory(to);
-            foreach (string file in Directory.GetFiles(from))
-                File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true);
+            foreach (string folder in new[] { "config", "markers" })
+            {
+                string from = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, folder);
+                string to = Path.Combine(Application.StartupPath, folder);
+                Directory.CreateDirectory(to);
+                foreach (string file in Directory.GetFiles(from))
+                    File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true);
+            }
         }
 
         public static void Install() { }

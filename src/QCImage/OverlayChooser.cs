@@ -1,4 +1,6 @@
 using System;
+using System.Drawing;
+using System.IO;
 using System.Windows.Forms;
 
 namespace QCImage
@@ -9,7 +11,33 @@ namespace QCImage
 	public class OverlayChooser : Form
 	{
 		public string selected_image = "";
+		private string folder = Application.StartupPath + "\\markers";
+		private ListBox list = new ListBox();
 
-		public OverlayChooser() { throw new NotImplementedException("#8"); }
+		public OverlayChooser()
+		{
+			Text = Viewport.mLocalizer.Format("Add Marker");
+			ClientSize = new Size(250, 200);
+			FormBorderStyle = FormBorderStyle.FixedDialog;
+			StartPosition = FormStartPosition.CenterParent;
+			MinimizeBox = MaximizeBox = ShowInTaskbar = false;
+			list.SetBounds(10, 10, 230, 145);
+			foreach (string file in Directory.GetFiles(folder))
+				list.Items.Add(Path.GetFileName(file));
+			if (list.Items.Count > 0)
+				list.SelectedIndex = 0;
+			Button ok = new Button();
+			ok.Text = Viewport.mLocalizer.Format("OK");
+			ok.SetBounds(84, 165, 75, 25);
+			ok.DialogResult = DialogResult.OK;
+			ok.Click += delegate { if (list.SelectedItem != null) selected_image = folder + "\\" + list.SelectedItem; };
+			Button cancel = new Button();
+			cancel.Text = Viewport.mLocalizer.Format("Cancel");
+			cancel.SetBounds(165, 165, 75, 25);
+			cancel.DialogResult = DialogResult.Cancel;
+			AcceptButton = ok;
+			CancelButton = cancel;
+			Controls.AddRange(new Control[] { list, ok, cancel });
+		}
 	}
 }

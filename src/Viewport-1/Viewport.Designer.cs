@@ -193,21 +193,83 @@ namespace QCImage
         private void invertColorToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
         private void toggleTextToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
         private void toggleScoutToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void deleteImageToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void copySeriesToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void deleteSeriesToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void reconcileSeriesToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void splitSeriesToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void editImgToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void qcsaveWLToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void qcsavemodsToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void validateToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void exportImageJPGToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void exportSeriesJPGToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void exportImageDCMToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void exportSeriesDCMToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void printToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void dicomprintToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
+        private void deleteImageToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
+        private void copySeriesToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
+        private void deleteSeriesToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
+        private void reconcileSeriesToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
+        private void splitSeriesToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
+        private void editImgToolStripMenuItem_Click(object sender, EventArgs e) { DisplayEditImageDetails(true); }
+        private void qcsaveWLToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
+        private void qcsavemodsToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
+        private void validateToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
+        private void dicomprintToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
+        private void HandToHost(object sender)
+        {
+            try
+            {
+                VPmenuItemClicked(this, ((ToolStripItem)sender).Name, null);
+            }
+            catch { }
+        }
+        private void exportImageJPGToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            SaveFileDialog d = new SaveFileDialog();
+            d.Filter = "JPEG (*.jpg)|*.jpg";
+            if (img != null && d.ShowDialog(this) == DialogResult.OK)
+                ExportJPEG(img, d.FileName);
+        }
+        private void exportSeriesJPGToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            FolderBrowserDialog d = new FolderBrowserDialog();
+            if (d.ShowDialog(this) == DialogResult.OK)
+                for (int i = 0; i < imgs.Count; i++)
+                    ExportJPEG((QCImage.Image)imgs[i], d.SelectedPath + "\\" + (i + 1).ToString("0000") + ".jpg");
+        }
+        private void exportImageDCMToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            SaveFileDialog d = new SaveFileDialog();
+            d.Filter = "DICOM (*.dcm)|*.dcm";
+            if (img != null && d.ShowDialog(this) == DialogResult.OK)
+                img.DO.Write(d.FileName);
+        }
+        private void exportSeriesDCMToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            FolderBrowserDialog d = new FolderBrowserDialog();
+            if (d.ShowDialog(this) == DialogResult.OK)
+                ExportSeriesDICOM(d.SelectedPath);
+        }
+        // one file per object: the frames of a multi-frame object share its DO
+        public void ExportSeriesDICOM(string folder)
+        {
+            for (int i = 0; i < imgs.Count; i++)
+                if (((QCImage.Image)imgs[i]).frame_index == 0)
+                    ((QCImage.Image)imgs[i]).DO.Write(folder + "\\" + (i + 1).ToString("0000") + ".dcm");
+        }
+        // the image as the viewer shows it, at the size of its bitmap
+        public void ExportJPEG(QCImage.Image im, string file)
+        {
+            Bitmap b = new Bitmap(im.GetBitmap().Width, im.GetBitmap().Height);
+            using (Graphics g = Graphics.FromImage(b))
+                PaintOffScreen(g, im, new Rectangle(Point.Empty, b.Size));
+            b.Save(file, ImageFormat.Jpeg);
+            b.Dispose();
+        }
+        // paints one image into r through the viewer's own drawing, then gives the screen its cell back
+        private void PaintOffScreen(Graphics g, QCImage.Image im, Rectangle r)
+        {
+            Rectangle cell = cells[0];
+            cells[0] = new Rectangle();
+            PaintOneImage(this, g, 0, im, r, true);
+            cells[0] = cell;
+        }
+        private void printToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            PrintDialog d = new PrintDialog();
+            d.Document = new System.Drawing.Printing.PrintDocument();
+            d.Document.PrintPage += delegate (object s, System.Drawing.Printing.PrintPageEventArgs pe) { PaintOffScreen(pe.Graphics, img, pe.MarginBounds); };
+            if (img != null && d.ShowDialog(this) == DialogResult.OK)
+                d.Document.Print();
+        }
         //
         // Clean up any resources being used.
         //
