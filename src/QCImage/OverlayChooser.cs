@@ -11,7 +11,7 @@ namespace QCImage
 	public class OverlayChooser : Form
 	{
 		public string selected_image = "";
-		private string folder = Application.StartupPath + "\\markers";
+		private string folder = Path.Combine(Application.StartupPath, "markers");	// the picture is opened by GDI+: no Windows path
 		private ListBox list = new ListBox();
 
 		public OverlayChooser()
@@ -30,7 +30,7 @@ namespace QCImage
 			ok.Text = Viewport.mLocalizer.Format("OK");
 			ok.SetBounds(84, 165, 75, 25);
 			ok.DialogResult = DialogResult.OK;
-			ok.Click += delegate { if (list.SelectedItem != null) selected_image = folder + "\\" + list.SelectedItem; };
+			ok.Click += delegate { if (list.SelectedItem != null) selected_image = Path.Combine(folder, (string)list.SelectedItem); };
 			Button cancel = new Button();
 			cancel.Text = Viewport.mLocalizer.Format("Cancel");
 			cancel.SetBounds(165, 165, 75, 25);

@@ -1,0 +1,210 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Pacsgear.DicomLib;
+using Pacsgear.Lib;
+using QCImage;
+using Xunit;
+
+namespace QCImage.Tests
+{
+    public class QcMenuTests
+    {
+        public QcMenuTests()
+        {
+            TestHost.Install();
+        }
+
+        // raises a mouse event as the control does (a subclass in this assembly would not find the cursors)
+        private static void Mouse(Viewport v, string on, int x, int y)
+        {
+            typeof(Control).GetMethod(on, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(v, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) });
+        }
+
+        // the fixtures loaded as a host does, and painted once (that lays out the cell)
+        private static Viewport Show(params string[] names)
+        {
+            Viewport v = new Viewport(new Size(256, 256), true);
+            v.Init(names.Select(TestHost.Fixture).ToArray(), null);
+            v.ContinueLoading();
+            for (int i = 0; i < 100 && (v.isLoadingPending() || v.imgs.Cast<QCImage.Image>().Any(im => !im.IsLoaded())); i++)
+                Thread.Sleep(100);
+            Paint(v);
+            return v;
+        }
+
+        private static void Paint(Viewport v)
+        {
+            using (Bitmap b = new Bitmap(v.Width, v.Height))
+            using (Graphics g = Graphics.FromImage(b))
+                v.Viewport_Paint(v, new PaintEventArgs(g, v.ClientRectangle));
+        }
+
+        // answers the next modal dialog of type T (and name) from inside its loop
+        private static void Answer<T>(Action<T> answer, string text = null) where T : Form
+        {
+            System.Windows.Forms.Timer t = new System.Windows.Forms.Timer();
+            t.Interval = 50;
+            t.Tick += delegate
+            {
+                T f = Application.OpenForms.OfType<T>().FirstOrDefault(o => text == null || o.Text == text);
+                if (f != null)
+                {
+                    t.Stop();
+                    answer(f);
+                }
+            };
+            t.Start();
+        }
+
+        // the rows of an Image Details dialog: tag|VR|value
+        private static string[] Rows(Form details)
+        {
+            return details.Controls.OfType<ListView>().Single().Items.Cast<ListViewItem>()
+                .Select(i => string.Join("|", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text))).ToArray();
+        }
+
+        private static string TempFolder()
+        {
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "qcmenu-" + Guid.NewGuid().ToString("N"))).FullName;
+        }
+
+        // private.dcm: ct1.dcm in explicit VR with a private creator (0009,0010) and element (0009,1001) added
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ImageDetailsListsTheShownImagesElementsAndPrivateOnesOnlyWithAll(bool all)
+        {
+            Viewport v = Show("private.dcm");
+            string[] rows = null;
+            Answer<ImageDetails>(d => { rows = Rows(d); d.Close(); });
+            v.DisplayImageDetails(all);
+            v.Dispose();
+
+            Assert.StartsWith("(0002,", rows[0]);
+            Assert.Contains("(0010,0010)|PN|Doe^Jane", rows);
+            Assert.Contains("    (0008,1155)|UI|1.2.3.4", rows);
+            Assert.Contains(rows, r => r.StartsWith("(7FE0,0010)|OW|") && r.EndsWith("... (8192 bytes)"));
+            Assert.Equal(all, rows.Contains("(0009,1001)|LO|secret note"));
+        }
+
+        [Fact]
+        public void ExportImageAsJpegWritesTheImageAsShownWithItsMask()
+        {
+            Viewport v = Show("ct1.dcm");
+            v.img.Invert();
+            v.DrawTextOverlays = false;
+            BoxOverlay mask = new BoxOverlay();
+            mask.ip1 = new Point(8, 8);
+            mask.ip2 = new Point(24, 24);
+            mask.finalized = true;
+            v.img.BoxOverlays.Add(mask);
+            string file = Path.Combine(TempFolder(), "ct1.jpg");
+            v.ExportJPEG(v.img, file);
+            Bitmap shown = v.img.GetBitmap();
+            v.Dispose();
+
+            using (Bitmap jpeg = new Bitmap(file))
+            {
+                Assert.Equal(shown.Size, jpeg.Size);
+                foreach (Point p in new[] { new Point(2, 2), new Point(40, 10), new Point(10, 40), new Point(60, 60) })
+                    Assert.InRange(jpeg.GetPixel(p.X, p.Y).R - shown.GetPixel(p.X, p.Y).R, -12, 12);
+                Assert.InRange(jpeg.GetPixel(16, 16).R, 0, 12);
+                Assert.True(shown.GetPixel(16, 16).R > 100);
+            }
+        }
+
+        [Theory]
+        [InlineData("ct1.dcm")]
+        [InlineData("bigendian.dcm")]
+        [InlineData("multiframe.dcm")]
+        public void ExportSeriesAsDicomWritesEachObjectOnceThatReadsBackTheSame(string name)
+        {
+            Viewport v = Show(name);
+            string folder = TempFolder();
+            v.ExportSeriesDICOM(folder);
+            v.Dispose();
+
+            string[] files = Directory.GetFiles(folder);
+            Assert.Single(files);
+            DicomObject original = DICOMHelper.ReadDicomObjFromURL(TestHost.Fixture(name), 0, 0, false, false, true);
+            DicomObject back = DICOMHelper.ReadDicomObjFromURL(files[0], 0, 0, false, false, true);
+            string[] expected = Rows(new ImageDetails(original, true)).Select(r => r.Replace("1.2.840.10008.1.2.2", "1.2.840.10008.1.2.1")).ToArray();
+            Assert.Contains("(0010,0010)|" + (name == "ct1.dcm" ? "UN" : "PN") + "|Doe^Jane", expected);
+            Assert.Equal(expected, Rows(new ImageDetails(back, true)));
+            byte[] a = null, b = null;
+            original.GetB(0x7FE0, 0x0010, ref a);
+            back.GetB(0x7FE0, 0x0010, ref b);
+            Assert.Equal(a, b);
+        }
+
+        [Theory]
+        [InlineData("Copy Series")]
+        [InlineData("Edit Image Details")]
+        public void QcItemsHandTheirNameToTheHost(string item)
+        {
+            using (Viewport v = new Viewport(new Size(256, 256), true))
+            {
+                List<string> told = new List<string>();
+                v.VPmenuItemClicked += (vp, menuItem, extra) => told.Add(menuItem);
+                v.QCMode = 1;
+                TestHost.MenuItem(v, item).PerformClick();
+                Assert.Equal(new[] { item }, told);
+            }
+        }
+
+        [Fact]
+        public void AMarkerIsAddedHitAndDeletedThroughItsMenu()
+        {
+            Viewport v = Show("ct1.dcm");
+            v.QCMode = 1;
+            string[] offered = null;
+            Answer<OverlayChooser>(f => { offered = f.Controls.OfType<ListBox>().Single().Items.Cast<string>().ToArray(); ((Button)f.AcceptButton).PerformClick(); });
+            TestHost.MenuItem(v, "Add Marker Tool").PerformClick();
+            Assert.Equal(new[] { "marker.png" }, offered);
+            Assert.Equal(Viewport.ToolType.TOOL_GLIFF, v.tool);
+            PacsForm.PgfWidget marker = (PacsForm.PgfWidget)v.img.Widgets.Cast<object>().Single();
+            Paint(v);
+
+            // the marker is a tenth of the cell high, in its middle
+            Rectangle cell = v.cells[0];
+            Assert.True(marker.HitTest(middle.X, middle.Y));
+            Assert.False(marker.HitTest(middle.X, middle.Y + cell.Height / 10));
+            Mouse(v, "OnMouseDown", 5, 5);
+            Assert.Null(v.img.m_FocusedWidget);
+            Mouse(v, "OnMouseDown", middle.X, middle.Y);
+            Mouse(v, "OnMouseUp", middle.X, middle.Y);
+            Assert.Same(marker, v.img.m_FocusedWidget);
+
+            marker.ShowMenu(v, middle.X, middle.Y);
+            ContextMenuStrip menu = (ContextMenuStrip)typeof(PacsForm.PgfWidget).GetField("m_menu", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(marker);
+            menu.Items.Cast<ToolStripItem>().Single(i => i.Text == "Delete").PerformClick();
+            Assert.Empty(v.img.Widgets);
+            v.Dispose();
+        }
+
+        [Fact]
+        public void AMaskAppliedToTheEntireSeriesLandsOnEveryImage()
+        {
+            Viewport v = Show("ct1.dcm", "ct2.dcm", "ct3.dcm");
+            v.QCMode = 1;
+            List<int> counts = new List<int>();
+            v.maskChanged += (s, count, tl, br) => counts.Add(count);
+            TestHost.MenuItem(v, "Mask Tool").PerformClick();
+            Answer<Form>(f => f.Controls.OfType<Button>().Single(b => b.DialogResult == DialogResult.Yes).PerformClick(), "Mask Tool");
+            Mouse(v, "OnMouseDown", 60, 60);
+            Mouse(v, "OnMouseUp", 150, 150);
+            v.Dispose();
+
+            Assert.Equal(new[] { -1 }, counts);
+            BoxOverlay mask = (BoxOverlay)((QCImage.Image)v.imgs[0]).BoxOverlays.Cast<object>().Single();
+            Assert.True(mask.fill_inside);
+            Assert.All(v.imgs.Cast<QCImage.Image>(), im => Assert.Same(mask, im.BoxOverlays.Cast<object>().Single()));
+        }
+    }
+}
