@@ -173,6 +173,7 @@ namespace QCImage.Tests
 
             // the marker is a tenth of the cell high, in its middle
             Rectangle cell = v.cells[0];
+            Point middle = new Point(cell.X + cell.Width / 2, cell.Y + cell.Height / 2);
             Assert.True(marker.HitTest(middle.X, middle.Y));
             Assert.False(marker.HitTest(middle.X, middle.Y + cell.Height / 10));
             Mouse(v, "OnMouseDown", 5, 5);
