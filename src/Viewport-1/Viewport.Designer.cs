@@ -202,15 +202,6 @@ namespace QCImage
         private void qcsaveWLToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
         private void qcsavemodsToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
         private void validateToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
-        private void dicomprintToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
-        private void HandToHost(object sender)
-        {
-            try
-            {
-                VPmenuItemClicked(this, ((ToolStripItem)sender).Name, null);
-            }
-            catch { }
-        }
         private void exportImageJPGToolStripMenuItem_Click(object sender, EventArgs e)
         {
             SaveFileDialog d = new SaveFileDialog();
@@ -223,7 +214,7 @@ namespace QCImage
             FolderBrowserDialog d = new FolderBrowserDialog();
             if (d.ShowDialog(this) == DialogResult.OK)
                 for (int i = 0; i < imgs.Count; i++)
-                    ExportJPEG((QCImage.Image)imgs[i], d.SelectedPath + "\\" + (i + 1).ToString("0000") + ".jpg");
+                    ExportJPEG((QCImage.Image)imgs[i], Path.Combine(d.SelectedPath, (i + 1).ToString("0000") + ".jpg"));
         }
         private void exportImageDCMToolStripMenuItem_Click(object sender, EventArgs e)
         {
@@ -238,14 +229,31 @@ namespace QCImage
             if (d.ShowDialog(this) == DialogResult.OK)
                 ExportSeriesDICOM(d.SelectedPath);
         }
+        private void printToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            PrintDialog d = new PrintDialog();
+            d.Document = new System.Drawing.Printing.PrintDocument();
+            d.Document.PrintPage += delegate (object s, System.Drawing.Printing.PrintPageEventArgs pe) { PaintOffScreen(pe.Graphics, img, pe.MarginBounds); };
+            if (img != null && d.ShowDialog(this) == DialogResult.OK)
+                d.Document.Print();
+        }
+        private void dicomprintToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
+        private void HandToHost(object sender)
+        {
+            try
+            {
+                VPmenuItemClicked(this, ((ToolStripItem)sender).Name, null);
+            }
+            catch { }
+        }
         // one file per object: the frames of a multi-frame object share its DO
         public void ExportSeriesDICOM(string folder)
         {
             for (int i = 0; i < imgs.Count; i++)
                 if (((QCImage.Image)imgs[i]).frame_index == 0)
-                    ((QCImage.Image)imgs[i]).DO.Write(folder + "\\" + (i + 1).ToString("0000") + ".dcm");
+                    ((QCImage.Image)imgs[i]).DO.Write(Path.Combine(folder, (i + 1).ToString("0000") + ".dcm"));
         }
-        // the image as the viewer shows it, at the size of its bitmap
+        // the image as the viewer shows it, at the size of its bitmap (GDI+ writes the file: no Windows path)
         public void ExportJPEG(QCImage.Image im, string file)
         {
             Bitmap b = new Bitmap(im.GetBitmap().Width, im.GetBitmap().Height);
@@ -261,14 +269,6 @@ namespace QCImage
             cells[0] = new Rectangle();
             PaintOneImage(this, g, 0, im, r, true);
             cells[0] = cell;
-        }
-        private void printToolStripMenuItem_Click(object sender, EventArgs e)
-        {
-            PrintDialog d = new PrintDialog();
-            d.Document = new System.Drawing.Printing.PrintDocument();
-            d.Document.PrintPage += delegate (object s, System.Drawing.Printing.PrintPageEventArgs pe) { PaintOffScreen(pe.Graphics, img, pe.MarginBounds); };
-            if (img != null && d.ShowDialog(this) == DialogResult.OK)
-                d.Document.Print();
         }
         //
         // Clean up any resources being used.
