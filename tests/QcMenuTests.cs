@@ -109,12 +109,13 @@ namespace QCImage.Tests
             Bitmap shown = v.img.GetBitmap();
             v.Dispose();
 
+            // 64 x 64 pixels shown in 256 x 256: each is 4 x 4 in the file
             using (Bitmap jpeg = new Bitmap(file))
             {
-                Assert.Equal(shown.Size, jpeg.Size);
+                Assert.Equal(new Size(256, 256), jpeg.Size);
                 foreach (Point p in new[] { new Point(2, 2), new Point(40, 10), new Point(10, 40), new Point(60, 60) })
-                    Assert.InRange(jpeg.GetPixel(p.X, p.Y).R - shown.GetPixel(p.X, p.Y).R, -12, 12);
-                Assert.InRange(jpeg.GetPixel(16, 16).R, 0, 12);
+                    Assert.InRange(jpeg.GetPixel(4 * p.X + 2, 4 * p.Y + 2).R - shown.GetPixel(p.X, p.Y).R, -12, 12);
+                Assert.InRange(jpeg.GetPixel(64, 64).R, 0, 12);
                 Assert.True(shown.GetPixel(16, 16).R > 100);
             }
         }
@@ -197,15 +198,17 @@ namespace QCImage.Tests
             List<int> counts = new List<int>();
             v.maskChanged += (s, count, tl, br) => counts.Add(count);
             TestHost.MenuItem(v, "Mask Tool").PerformClick();
-            Answer<Form>(f => f.Controls.OfType<Button>().Single(b => b.DialogResult == DialogResult.Yes).PerformClick(), "Mask Tool");
+            Answer<Form>(f => f.Controls.OfType<Button>().Single(b => b.Text == "Yes").PerformClick(), "Mask Tool");
             Mouse(v, "OnMouseDown", 60, 60);
             Mouse(v, "OnMouseUp", 150, 150);
+            QCImage.Image[] images = v.imgs.Cast<QCImage.Image>().ToArray();
             v.Dispose();
 
             Assert.Equal(new[] { -1 }, counts);
-            BoxOverlay mask = (BoxOverlay)((QCImage.Image)v.imgs[0]).BoxOverlays.Cast<object>().Single();
-            Assert.True(mask.fill_inside);
-            Assert.All(v.imgs.Cast<QCImage.Image>(), im => Assert.Same(mask, im.BoxOverlays.Cast<object>().Single()));
+            Assert.Equal(3, images.Length);
+            BoxOverlay mask = (BoxOverlay)images[0].BoxOverlays.Cast<object>().Single();
+            Assert.True(mask.fill_inside && mask.propagate_series);
+            Assert.All(images, im => Assert.Same(mask, im.BoxOverlays.Cast<object>().Single()));
         }
     }
 }

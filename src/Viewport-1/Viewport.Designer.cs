@@ -253,10 +253,14 @@ namespace QCImage
                 if (((QCImage.Image)imgs[i]).frame_index == 0)
                     ((QCImage.Image)imgs[i]).DO.Write(Path.Combine(folder, (i + 1).ToString("0000") + ".dcm"));
         }
-        // the image as the viewer shows it, at the size of its bitmap (GDI+ writes the file: no Windows path)
+        // the image as the viewer shows it, at the size of its bitmap or, when larger, of its cell on the screen
+        // (so that its text reads as there); GDI+ writes the file: no Windows path
         public void ExportJPEG(QCImage.Image im, string file)
         {
-            Bitmap b = new Bitmap(im.GetBitmap().Width, im.GetBitmap().Height);
+            Bitmap bm = im.GetBitmap();
+            Rectangle c = get_cell_client_rect(0);
+            float f = Math.Max(1f, Math.Min((float)c.Width / bm.Width, (float)c.Height / bm.Height));
+            Bitmap b = new Bitmap((int)(bm.Width * f), (int)(bm.Height * f));
             using (Graphics g = Graphics.FromImage(b))
                 PaintOffScreen(g, im, new Rectangle(Point.Empty, b.Size));
             b.Save(file, ImageFormat.Jpeg);
@@ -267,6 +271,7 @@ namespace QCImage
         {
             Rectangle cell = cells[0];
             cells[0] = new Rectangle();
+            g.FillRectangle(Brushes.Black, r);
             PaintOneImage(this, g, 0, im, r, true);
             cells[0] = cell;
         }
