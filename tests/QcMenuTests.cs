@@ -118,12 +118,14 @@ namespace QCImage.Tests
                 Assert.InRange(jpeg.GetPixel(64, 64).R, 0, 12);
                 Assert.True(shown.GetPixel(16, 16).R > 100);
             }
+            Directory.Delete(Path.GetDirectoryName(file), true);
         }
 
         [Theory]
         [InlineData("ct1.dcm")]
         [InlineData("bigendian.dcm")]
         [InlineData("multiframe.dcm")]
+        [InlineData("encapsulated.dcm")]
         public void ExportSeriesAsDicomWritesEachObjectOnceThatReadsBackTheSame(string name)
         {
             Viewport v = Show(name);
@@ -138,10 +140,16 @@ namespace QCImage.Tests
             string[] expected = Rows(new ImageDetails(original, true)).Select(r => r.Replace("1.2.840.10008.1.2.2", "1.2.840.10008.1.2.1")).ToArray();
             Assert.Contains("(0010,0010)|" + (name == "ct1.dcm" ? "UN" : "PN") + "|Doe^Jane", expected);
             Assert.Equal(expected, Rows(new ImageDetails(back, true)));
-            byte[] a = null, b = null;
-            original.GetB(0x7FE0, 0x0010, ref a);
-            back.GetB(0x7FE0, 0x0010, ref b);
-            Assert.Equal(a, b);
+            // native pixel data, or the offset table and each fragment of encapsulated data
+            Assert.Equal(original.GetSize_ge(0x7FE0, 0x0010), back.GetSize_ge(0x7FE0, 0x0010));
+            for (int i = 0; i < original.GetSize_ge(0x7FE0, 0x0010); i++)
+            {
+                byte[] a = null, b = null;
+                original.GetB(0x7FE0, 0x0010, i, ref a);
+                back.GetB(0x7FE0, 0x0010, i, ref b);
+                Assert.Equal(a, b);
+            }
+            Directory.Delete(folder, true);
         }
 
         [Theory]
