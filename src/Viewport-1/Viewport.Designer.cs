@@ -233,7 +233,11 @@ namespace QCImage
         {
             PrintDialog d = new PrintDialog();
             d.Document = new System.Drawing.Printing.PrintDocument();
-            d.Document.PrintPage += delegate (object s, System.Drawing.Printing.PrintPageEventArgs pe) { PaintOffScreen(pe.Graphics, img, pe.MarginBounds); };
+            d.Document.PrintPage += delegate (object s, System.Drawing.Printing.PrintPageEventArgs pe)
+            {   // drawn at 300 dpi (the margins are in 1/100 inch), then placed: Mono's printer graphics measure text wrongly
+                using (Bitmap b = PaintOffScreen(img, new Size(pe.MarginBounds.Width * 3, pe.MarginBounds.Height * 3)))
+                    pe.Graphics.DrawImage(b, pe.MarginBounds);
+            };
             if (img != null && d.ShowDialog(this) == DialogResult.OK)
                 d.Document.Print();
         }
@@ -260,20 +264,22 @@ namespace QCImage
             Bitmap bm = im.GetBitmap();
             Rectangle c = get_cell_client_rect(0);
             float f = Math.Max(1f, Math.Min((float)c.Width / bm.Width, (float)c.Height / bm.Height));
-            Bitmap b = new Bitmap((int)(bm.Width * f), (int)(bm.Height * f));
-            using (Graphics g = Graphics.FromImage(b))
-                PaintOffScreen(g, im, new Rectangle(Point.Empty, b.Size));
-            b.Save(file, ImageFormat.Jpeg);
-            b.Dispose();
+            using (Bitmap b = PaintOffScreen(im, new Size((int)(bm.Width * f), (int)(bm.Height * f))))
+                b.Save(file, ImageFormat.Jpeg);
         }
-        // paints one image into r through the viewer's own drawing, then gives the screen its cell back
-        private void PaintOffScreen(Graphics g, QCImage.Image im, Rectangle r)
+        // one image painted through the viewer's own drawing into a picture of that size; the screen keeps its cell
+        private Bitmap PaintOffScreen(QCImage.Image im, Size sz)
         {
+            Bitmap b = new Bitmap(sz.Width, sz.Height);
             Rectangle cell = cells[0];
             cells[0] = new Rectangle();
-            g.FillRectangle(Brushes.Black, r);
-            PaintOneImage(this, g, 0, im, r, true);
+            using (Graphics g = Graphics.FromImage(b))
+            {
+                g.FillRectangle(Brushes.Black, 0, 0, sz.Width, sz.Height);
+                PaintOneImage(this, g, 0, im, new Rectangle(Point.Empty, sz), true);
+            }
             cells[0] = cell;
+            return b;
         }
         //
         // Clean up any resources being used.
