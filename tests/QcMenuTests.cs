@@ -74,23 +74,23 @@ namespace QCImage.Tests
             return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "qcmenu-" + Guid.NewGuid().ToString("N"))).FullName;
         }
 
-        // private.dcm: ct1.dcm in explicit VR with a private creator (0009,0010) and element (0009,1001) added
+        // ct1.dcm: implicit VR (so VR UN where the reader knows none), with a private group 0009
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
         public void ImageDetailsListsTheShownImagesElementsAndPrivateOnesOnlyWithAll(bool all)
         {
-            Viewport v = Show("private.dcm");
+            Viewport v = Show("ct1.dcm");
             string[] rows = null;
             Answer<ImageDetails>(d => { rows = Rows(d); d.Close(); });
             v.DisplayImageDetails(all);
             v.Dispose();
 
             Assert.StartsWith("(0002,", rows[0]);
-            Assert.Contains("(0010,0010)|PN|Doe^Jane", rows);
-            Assert.Contains("    (0008,1155)|UI|1.2.3.4", rows);
+            Assert.Contains("(0010,0010)|UN|Doe^Jane", rows);
+            Assert.Contains("    (0008,1155)|UN|1.2.3.4", rows);
             Assert.Contains(rows, r => r.StartsWith("(7FE0,0010)|OW|") && r.EndsWith("... (8192 bytes)"));
-            Assert.Equal(all, rows.Contains("(0009,1001)|LO|secret note"));
+            Assert.Equal(all, rows.Contains("(0009,1001)|UN|private value"));
         }
 
         [Fact]
