@@ -256,21 +256,94 @@ namespace QCImage
         {
             Viewport_KeyDown(this, new KeyEventArgs(Keys.S));
         }
-        private void deleteImageToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void copySeriesToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void deleteSeriesToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void reconcileSeriesToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void splitSeriesToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void editImgToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void qcsaveWLToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void qcsavemodsToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void validateToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void exportImageJPGToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void exportSeriesJPGToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void exportImageDCMToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void exportSeriesDCMToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void printToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void dicomprintToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
+        private void deleteImageToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
+        private void copySeriesToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
+        private void deleteSeriesToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
+        private void reconcileSeriesToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
+        private void splitSeriesToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
+        private void editImgToolStripMenuItem_Click(object sender, EventArgs e) { DisplayEditImageDetails(true); }
+        private void qcsaveWLToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
+        private void qcsavemodsToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
+        private void validateToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
+        private void exportImageJPGToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            SaveFileDialog d = new SaveFileDialog();
+            d.Filter = "JPEG (*.jpg)|*.jpg";
+            if (img != null && d.ShowDialog(this) == DialogResult.OK)
+                ExportJPEG(img, d.FileName);
+        }
+        private void exportSeriesJPGToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            FolderBrowserDialog d = new FolderBrowserDialog();
+            if (d.ShowDialog(this) == DialogResult.OK)
+                for (int i = 0; i < imgs.Count; i++)
+                    ExportJPEG((QCImage.Image)imgs[i], Path.Combine(d.SelectedPath, (i + 1).ToString("0000") + ".jpg"));
+        }
+        private void exportImageDCMToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            SaveFileDialog d = new SaveFileDialog();
+            d.Filter = "DICOM (*.dcm)|*.dcm";
+            if (img != null && d.ShowDialog(this) == DialogResult.OK)
+                img.DO.Write(d.FileName);
+        }
+        private void exportSeriesDCMToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            FolderBrowserDialog d = new FolderBrowserDialog();
+            if (d.ShowDialog(this) == DialogResult.OK)
+                ExportSeriesDICOM(d.SelectedPath);
+        }
+        private void printToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            PrintDialog d = new PrintDialog();
+            d.Document = new System.Drawing.Printing.PrintDocument();
+            d.Document.PrintPage += delegate (object s, System.Drawing.Printing.PrintPageEventArgs pe)
+            {   // drawn at 300 dpi (the margins are in 1/100 inch), then placed: Mono's printer graphics measure text wrongly
+                using (Bitmap b = PaintOffScreen(img, new Size(pe.MarginBounds.Width * 3, pe.MarginBounds.Height * 3)))
+                    pe.Graphics.DrawImage(b, pe.MarginBounds);
+            };
+            if (img != null && d.ShowDialog(this) == DialogResult.OK)
+                d.Document.Print();
+        }
+        private void dicomprintToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
+        private void HandToHost(object sender)
+        {
+            try
+            {
+                VPmenuItemClicked(this, ((ToolStripItem)sender).Name, null);
+            }
+            catch { }
+        }
+        // one file per object: the frames of a multi-frame object share its DO
+        public void ExportSeriesDICOM(string folder)
+        {
+            for (int i = 0; i < imgs.Count; i++)
+                if (((QCImage.Image)imgs[i]).frame_index == 0)
+                    ((QCImage.Image)imgs[i]).DO.Write(Path.Combine(folder, (i + 1).ToString("0000") + ".dcm"));
+        }
+        // the image as the viewer shows it, at the size of its bitmap or, when larger, of its cell on the screen
+        // (so that its text reads as there); GDI+ writes the file: no Windows path
+        public void ExportJPEG(QCImage.Image im, string file)
+        {
+            Bitmap bm = im.GetBitmap();
+            Rectangle c = get_cell_client_rect(0);
+            float f = Math.Max(1f, Math.Min((float)c.Width / bm.Width, (float)c.Height / bm.Height));
+            using (Bitmap b = PaintOffScreen(im, new Size((int)(bm.Width * f), (int)(bm.Height * f))))
+                b.Save(file, ImageFormat.Jpeg);
+        }
+        // one image painted through the viewer's own drawing into a picture of that size; the screen keeps its cell
+        private Bitmap PaintOffScreen(QCImage.Image im, Size sz)
+        {
+            Bitmap b = new Bitmap(sz.Width, sz.Height);
+            Rectangle cell = cells[0];
+            cells[0] = new Rectangle();
+            using (Graphics g = Graphics.FromImage(b))
+            {
+                g.FillRectangle(Brushes.Black, 0, 0, sz.Width, sz.Height);
+                PaintOneImage(this, g, 0, im, new Rectangle(Point.Empty, sz), true);
+            }
+            cells[0] = cell;
+            return b;
+        }
         //
         // Clean up any resources being used.
         //
