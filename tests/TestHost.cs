@@ -3,6 +3,9 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 
+// libgdiplus (pango) crashes when two tests draw text at once, and Viewports share static tables: one test at a time
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace QCImage.Tests
 {
     /// <summary>
@@ -13,11 +16,14 @@ namespace QCImage.Tests
     {
         static TestHost()
         {
-            string from = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config");
-            string to = Path.Combine(Application.StartupPath, "config");
-            Directory.CreateDirectory(to);
-            foreach (string file in Directory.GetFiles(from))
-                File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true);
+            foreach (string folder in new[] { "config", "markers" })
+            {
+                string from = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, folder);
+                string to = Path.Combine(Application.StartupPath, folder);
+                Directory.CreateDirectory(to);
+                foreach (string file in Directory.GetFiles(from))
+                    File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true);
+            }
         }
 
         public static void Install() { }

@@ -172,42 +172,178 @@ namespace QCImage
                     LocalizeMenuItems(((ToolStripMenuItem)item).DropDownItems);
             }
         }
-        private void resetToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void windowLevelToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void zoomToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void panToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void cineToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void measureLineToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void measurePtToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void measureAngleToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void measureCobbAngleToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void measureROIToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void maskToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void shutterToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void reassignToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void rotate90ToolStripMenuItem_Click_1(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void rotate270ToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void rotate180ToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void flipToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void flipVerticalToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void invertColorToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void toggleTextToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void toggleScoutToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#4"); }
-        private void deleteImageToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void copySeriesToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void deleteSeriesToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void reconcileSeriesToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void splitSeriesToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void editImgToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void qcsaveWLToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void qcsavemodsToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void validateToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void exportImageJPGToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void exportSeriesJPGToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void exportImageDCMToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void exportSeriesDCMToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void printToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
-        private void dicomprintToolStripMenuItem_Click(object sender, EventArgs e) { throw new NotImplementedException("#8"); }
+        private void resetToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            Reset();
+        }
+        private void windowLevelToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            tool = ToolType.TOOL_WL;
+        }
+        private void zoomToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            tool = ToolType.TOOL_ZOOM;
+        }
+        private void panToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            tool = ToolType.TOOL_PAN;
+        }
+        private void cineToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            Cine();
+        }
+        private void measureLineToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            tool = ToolType.TOOL_MEASURE_LINE;
+        }
+        private void measurePtToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            tool = ToolType.TOOL_MEASURE_POINT;
+        }
+        private void measureAngleToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            tool = ToolType.TOOL_MEASURE_ANGLE;
+        }
+        private void measureCobbAngleToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            tool = ToolType.TOOL_MEASURE_COBBANGLE;
+        }
+        private void measureROIToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            tool = ToolType.TOOL_MEASURE_ROI;
+        }
+        private void maskToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            tool = ToolType.TOOL_MASK;
+        }
+        private void shutterToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            tool = ToolType.TOOL_SHUTTER;
+        }
+        private void reassignToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            tool = ToolType.TOOL_REASSIGN;
+        }
+        private void rotate90ToolStripMenuItem_Click_1(object sender, EventArgs e)
+        {
+            transform = RotateFlipType.Rotate90FlipNone;
+        }
+        private void rotate270ToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            transform = RotateFlipType.Rotate270FlipNone;
+        }
+        private void rotate180ToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            transform = RotateFlipType.Rotate180FlipNone;
+        }
+        private void flipToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            transform = RotateFlipType.RotateNoneFlipX;
+        }
+        private void flipVerticalToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            transform = RotateFlipType.Rotate180FlipX;
+        }
+        private void invertColorToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            Invert();
+        }
+        private void toggleTextToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            Viewport_KeyDown(this, new KeyEventArgs(Keys.A));
+        }
+        private void toggleScoutToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            Viewport_KeyDown(this, new KeyEventArgs(Keys.S));
+        }
+        private void deleteImageToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
+        private void copySeriesToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
+        private void deleteSeriesToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
+        private void reconcileSeriesToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
+        private void splitSeriesToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
+        private void editImgToolStripMenuItem_Click(object sender, EventArgs e) { DisplayEditImageDetails(true); }
+        private void qcsaveWLToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
+        private void qcsavemodsToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
+        private void validateToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
+        private void exportImageJPGToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            SaveFileDialog d = new SaveFileDialog();
+            d.Filter = "JPEG (*.jpg)|*.jpg";
+            if (img != null && d.ShowDialog(this) == DialogResult.OK)
+                ExportJPEG(img, d.FileName);
+        }
+        private void exportSeriesJPGToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            FolderBrowserDialog d = new FolderBrowserDialog();
+            if (d.ShowDialog(this) == DialogResult.OK)
+                for (int i = 0; i < imgs.Count; i++)
+                    ExportJPEG((QCImage.Image)imgs[i], Path.Combine(d.SelectedPath, (i + 1).ToString("0000") + ".jpg"));
+        }
+        private void exportImageDCMToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            SaveFileDialog d = new SaveFileDialog();
+            d.Filter = "DICOM (*.dcm)|*.dcm";
+            if (img != null && d.ShowDialog(this) == DialogResult.OK)
+                img.DO.Write(d.FileName);
+        }
+        private void exportSeriesDCMToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            FolderBrowserDialog d = new FolderBrowserDialog();
+            if (d.ShowDialog(this) == DialogResult.OK)
+                ExportSeriesDICOM(d.SelectedPath);
+        }
+        private void printToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            PrintDialog d = new PrintDialog();
+            d.Document = new System.Drawing.Printing.PrintDocument();
+            d.Document.PrintPage += delegate (object s, System.Drawing.Printing.PrintPageEventArgs pe)
+            {   // drawn at 300 dpi (the margins are in 1/100 inch), then placed: Mono's printer graphics measure text wrongly
+                using (Bitmap b = PaintOffScreen(img, new Size(pe.MarginBounds.Width * 3, pe.MarginBounds.Height * 3)))
+                    pe.Graphics.DrawImage(b, pe.MarginBounds);
+            };
+            if (img != null && d.ShowDialog(this) == DialogResult.OK)
+                d.Document.Print();
+        }
+        private void dicomprintToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
+        private void HandToHost(object sender)
+        {
+            try
+            {
+                VPmenuItemClicked(this, ((ToolStripItem)sender).Name, null);
+            }
+            catch { }
+        }
+        // one file per object: the frames of a multi-frame object share its DO
+        public void ExportSeriesDICOM(string folder)
+        {
+            for (int i = 0; i < imgs.Count; i++)
+                if (((QCImage.Image)imgs[i]).frame_index == 0)
+                    ((QCImage.Image)imgs[i]).DO.Write(Path.Combine(folder, (i + 1).ToString("0000") + ".dcm"));
+        }
+        // the image as the viewer shows it, at the size of its bitmap or, when larger, of its cell on the screen
+        // (so that its text reads as there); GDI+ writes the file: no Windows path
+        public void ExportJPEG(QCImage.Image im, string file)
+        {
+            Bitmap bm = im.GetBitmap();
+            Rectangle c = get_cell_client_rect(0);
+            float f = Math.Max(1f, Math.Min((float)c.Width / bm.Width, (float)c.Height / bm.Height));
+            using (Bitmap b = PaintOffScreen(im, new Size((int)(bm.Width * f), (int)(bm.Height * f))))
+                b.Save(file, ImageFormat.Jpeg);
+        }
+        // one image painted through the viewer's own drawing into a picture of that size; the screen keeps its cell
+        private Bitmap PaintOffScreen(QCImage.Image im, Size sz)
+        {
+            Bitmap b = new Bitmap(sz.Width, sz.Height);
+            Rectangle cell = cells[0];
+            cells[0] = new Rectangle();
+            using (Graphics g = Graphics.FromImage(b))
+            {
+                g.FillRectangle(Brushes.Black, 0, 0, sz.Width, sz.Height);
+                PaintOneImage(this, g, 0, im, new Rectangle(Point.Empty, sz), true);
+            }
+            cells[0] = cell;
+            return b;
+        }
         //
         // Clean up any resources being used.
         //
