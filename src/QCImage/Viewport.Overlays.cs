@@ -450,6 +450,23 @@ namespace QCImage
 				}
 			}
 
+			/// <summary>
+			/// Black and white, or yellow when selected
+			/// </summary>
+			internal void GetPens(out Pen inner_pen, out Pen outer_pen, out Brush inner_brush, out Brush outer_brush)
+			{
+				inner_pen = Pens.Black;
+				outer_pen = Pens.White;
+				inner_brush = Brushes.Black;
+				outer_brush = Brushes.White;
+				if (selected)
+				{
+					inner_pen = outer_pen = Pens.Yellow;
+					inner_brush = Brushes.Transparent;
+					outer_brush = Brushes.Yellow;
+				}
+			}
+
 			public virtual void Draw(Graphics g, Viewport v, Font f, int cell_index) {}
 		}
 		/// <summary>
@@ -967,15 +984,9 @@ namespace QCImage
 
 			public override void Draw(Graphics g, Viewport v, Font f, int cell_index)
 			{
-				Pen inner_pen = Pens.Black, outer_pen = Pens.White;
-				Brush inner_brush = Brushes.Black, outer_brush = Brushes.White;
-
-				if (selected)
-				{
-					inner_pen = outer_pen = Pens.Yellow;
-					inner_brush = Brushes.Transparent;
-					outer_brush = Brushes.Yellow;
-				}
+				Pen inner_pen, outer_pen;
+				Brush inner_brush, outer_brush;
+				GetPens(out inner_pen, out outer_pen, out inner_brush, out outer_brush);
 
 				try
 				{
@@ -1012,15 +1023,9 @@ namespace QCImage
 
 			public override void Draw(Graphics g, Viewport v, Font f, int cell_index)
 			{
-				Pen inner_pen = Pens.Black, outer_pen = Pens.White;
-				Brush inner_brush = Brushes.Black, outer_brush = Brushes.White;
-
-				if (selected)
-				{
-					inner_pen = outer_pen = Pens.Yellow;
-					inner_brush = Brushes.Transparent;
-					outer_brush = Brushes.Yellow;
-				}
+				Pen inner_pen, outer_pen;
+				Brush inner_brush, outer_brush;
+				GetPens(out inner_pen, out outer_pen, out inner_brush, out outer_brush);
 
 				try
 				{
@@ -1088,15 +1093,9 @@ namespace QCImage
 
 			public override void Draw(Graphics g, Viewport v, Font f, int cell_index)
 			{
-				Pen inner_pen = Pens.Black, outer_pen = Pens.White;
-				Brush inner_brush = Brushes.Black, outer_brush = Brushes.White;
-
-				if (selected)
-				{
-					inner_pen = outer_pen = Pens.Yellow;
-					inner_brush = Brushes.Transparent;
-					outer_brush = Brushes.Yellow;
-				}
+				Pen inner_pen, outer_pen;
+				Brush inner_brush, outer_brush;
+				GetPens(out inner_pen, out outer_pen, out inner_brush, out outer_brush);
 
 				try
 				{
