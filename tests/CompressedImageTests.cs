@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Linq;
-using System.Threading;
 using QCImage;
 using Xunit;
 
@@ -12,17 +11,6 @@ namespace QCImage.Tests
         public CompressedImageTests()
         {
             TestHost.Install();
-        }
-
-        // Opens the file as the program does and waits for the loading thread to finish with it.
-        private static Viewport Open(string name)
-        {
-            Viewport v = new Viewport(new Size(256, 256), true);
-            v.Init(new[] { TestHost.Fixture(name) }, null);
-            v.ContinueLoading();
-            for (int i = 0; i < 200 && !(v.img.IsLoaded() || v.img.m_sop_type == QCImage.Image.SOPType.SOP_GSPS); i++)
-                Thread.Sleep(50);
-            return v;
         }
 
         // The pixel's value(s) as the viewer reports them; a JPEG baseline monochrome image is decoded by GDI+ into bm.
@@ -45,8 +33,8 @@ namespace QCImage.Tests
         [InlineData("rgb_j2k91.dcm", "rgb.dcm", 4)]           // JPEG 2000 irreversible colour (YBR_ICT): planes of RGB
         public void ACompressedImageHasThePixelsOfItsSource(string file, string source, int tolerance)
         {
-            using (Viewport c = Open(file))
-            using (Viewport s = Open(source))
+            using (Viewport c = TestHost.Load(file))
+            using (Viewport s = TestHost.Load(source))
             {
                 QCImage.Image ci = c.img, si = s.img;
                 Assert.True(ci.IsLoaded());
@@ -69,7 +57,7 @@ namespace QCImage.Tests
         [InlineData("corrupt_j2k.dcm")]      // JPEG 2000 code stream with a broken SIZ marker
         public void ACorruptCompressedImageGivesTheUnableToProcessPage(string file)
         {
-            using (Viewport v = Open(file))
+            using (Viewport v = TestHost.Load(file))
                 Assert.Equal(QCImage.Image.SOPType.SOP_GSPS, v.img.m_sop_type);
         }
     }

@@ -19,32 +19,10 @@ namespace QCImage.Tests
             TestHost.Install();
         }
 
-        private static Viewport Load(params string[] fixtures)
-        {
-            Viewport v = new Viewport(new Size(256, 256), true);
-            v.Init(fixtures.Select(TestHost.Fixture).ToArray(), null);
-            v.ContinueLoading();
-            for (int i = 0; i < 100 && Pending(v); i++)
-                Thread.Sleep(100);
-            return v;
-        }
-
-        private static bool Pending(Viewport v)
-        {
-            try
-            {
-                return v.isLoadingPending() || v.imgs.Cast<QCImage.Image>().Any(im => !im.IsLoaded());
-            }
-            catch (InvalidOperationException) // the loader changed imgs meanwhile
-            {
-                return true;
-            }
-        }
-
         [Fact]
         public void TheCtSeriesLoadsAtItsWindowWithItsTextAndIsPainted()
         {
-            using (Viewport v = Load("ct1.dcm", "ct2.dcm", "ct3.dcm"))
+            using (Viewport v = TestHost.Load("ct1.dcm", "ct2.dcm", "ct3.dcm"))
             {
                 Assert.Equal(3, v.imgs.Count);
                 for (int s = 0; s < 3; s++)
@@ -73,7 +51,7 @@ namespace QCImage.Tests
         [InlineData("encapsulated.dcm")]
         public void AMultiFrameObjectBecomesOneImagePerFrame(string fixture)
         {
-            using (Viewport v = Load(fixture))
+            using (Viewport v = TestHost.Load(fixture))
             {
                 Assert.Equal(4, v.imgs.Count);
                 for (int f = 0; f < 4; f++)
@@ -88,7 +66,7 @@ namespace QCImage.Tests
         [Fact]
         public void MonochromeOneIsShownInverted()
         {
-            using (Viewport v = Load("mono1.dcm"))
+            using (Viewport v = TestHost.Load("mono1.dcm"))
             {
                 Bitmap b = v.img.GetBitmap(new Size(256, 256));
                 // stored 4*(x+y): 0 at the top left shows white, 248 at the bottom right black
@@ -101,7 +79,7 @@ namespace QCImage.Tests
         [Fact]
         public void TheOverlayPlaneIsDrawnOnThePicture()
         {
-            using (Viewport v = Load("overlay.dcm"))
+            using (Viewport v = TestHost.Load("overlay.dcm"))
             {
                 Bitmap b = v.img.GetBitmap(new Size(256, 256));
                 // plane 6000 sets rows 8..15; the picture there is 4*(x+y), dark at the left

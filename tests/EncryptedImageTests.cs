@@ -20,26 +20,10 @@ namespace QCImage.Tests
             TestHost.Install();
         }
 
-        private static Viewport Load(string password, string fixture, bool use_compressed = true)
-        {
-            Viewport v = new Viewport(new Size(256, 256), true);
-            v.use_compressed = use_compressed;
-            v.Init(new[] { TestHost.Fixture(fixture) }, password);
-            v.ContinueLoading();
-            Wait(v);
-            return v;
-        }
-
-        private static void Wait(Viewport v)
-        {
-            for (int i = 0; i < 100 && (v.isLoadingPending() || v.imgs.Cast<QCImage.Image>().Any(im => !im.IsLoaded())); i++)
-                Thread.Sleep(100);
-        }
-
         // cached.dcm is the ct1.dcm the fixtures were made from: read it without its cache
         private static byte[] PlainPixels()
         {
-            using (Viewport plain = Load(null, "cached.dcm", false))
+            using (Viewport plain = TestHost.Load(null, false, "cached.dcm"))
                 return plain.img.m_databuffer;
         }
 
@@ -48,7 +32,7 @@ namespace QCImage.Tests
         [InlineData("ct1-aes.dcm.enc")]
         public void AnEncryptedImageOpensWithItsPasswordToThePlainPixels(string fixture)
         {
-            using (Viewport v = Load("secret", fixture))
+            using (Viewport v = TestHost.Load("secret", true, fixture))
             {
                 Assert.False(v.img.loaded_compressed);
                 Assert.Equal(PlainPixels(), v.img.m_databuffer);
@@ -60,7 +44,7 @@ namespace QCImage.Tests
         [InlineData("ct1-aes.dcm.enc")]
         public void AWrongPasswordGivesTheUnableToProcessPage(string fixture)
         {
-            using (Viewport v = Load("wrong", fixture))
+            using (Viewport v = TestHost.Load("wrong", true, fixture))
             {
                 QCImage.Image im = (QCImage.Image)v.imgs[0];
                 Assert.Null(im.m_databuffer);
@@ -73,7 +57,7 @@ namespace QCImage.Tests
         [Fact]
         public void TheCacheShowsFirstAndLoadOriginalBringsTheOriginal()
         {
-            using (Viewport v = Load(null, "cached.dcm"))
+            using (Viewport v = TestHost.Load(null, true, "cached.dcm"))
             {
                 Assert.True(v.img.loaded_compressed);
                 Assert.Equal(new Size(16, 16), new Size(v.img.m_width, v.img.m_height));
@@ -84,7 +68,7 @@ namespace QCImage.Tests
                 bool raised = false;
                 v.VPFullFidelityLoaded += vp => raised = true;
                 v.loadOrigToolStripMenuItem_Click(item, EventArgs.Empty);
-                Wait(v);
+                TestHost.Wait(v);
                 Assert.True(raised);
                 Assert.False(v.img.loaded_compressed);
                 Assert.Equal(PlainPixels(), v.img.m_databuffer);

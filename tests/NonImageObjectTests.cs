@@ -20,24 +20,6 @@ namespace QCImage.Tests
             TestHost.Install();
         }
 
-        private static Viewport Load(Func<Viewport, bool> done, params string[] fixtures)
-        {
-            Viewport v = new Viewport(new Size(256, 256), true);
-            v.Init(fixtures.Select(TestHost.Fixture).ToArray(), null);
-            v.ContinueLoading();
-            Stopwatch sw = Stopwatch.StartNew();
-            while (!done(v) && sw.ElapsedMilliseconds < 20000)
-                Thread.Sleep(50);
-            Assert.True(done(v), "loading did not finish");
-            return v;
-        }
-
-        private static bool AllLoaded(Viewport v, int count)
-        {
-            lock (v.imgs.SyncRoot)
-                return v.imgs.Count == count && v.imgs.Cast<QCImage.Image>().All(i => i.IsLoaded());
-        }
-
         private static byte[] Pixels(Bitmap bm)
         {
             BitmapData d = bm.LockBits(new Rectangle(Point.Empty, bm.Size), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
@@ -72,8 +54,9 @@ namespace QCImage.Tests
         [Fact]
         public void StructuredReportBecomesPagesOfItsLinesInOrder()
         {
-            using (Viewport v = Load(vp => AllLoaded(vp, 2), "sr.dcm"))
+            using (Viewport v = TestHost.Load("sr.dcm"))
             {
+                Assert.Equal(2, v.imgs.Count);
                 // header, then the content tree indented by depth; options.xml's SRDISPLAY turns ^ into a space
                 ArrayList lines = new ArrayList { "Patient: Doe Jane   ID: QC0001", "Study: Chest study   Date: 20240102", "Chest Report", "",
                     "Findings", "    Finding: Small nodule", "    Finding site: Right lung", "    Diameter: 12 mm",
@@ -114,9 +97,10 @@ namespace QCImage.Tests
         [Fact]
         public void EncapsulatedPdfGivesOneImagePerPageHoldingTheDocument()
         {
-            using (Viewport v = Load(vp => AllLoaded(vp, 2), "pdf.dcm"))
+            using (Viewport v = TestHost.Load("pdf.dcm"))
             {
                 QCImage.Image[] imgs = v.imgs.Cast<QCImage.Image>().ToArray();
+                Assert.Equal(2, imgs.Length);
                 Assert.All(imgs, i => Assert.Equal(QCImage.Image.SOPType.SOP_PDF, i.m_sop_type));
                 TallComponents.PDF.Document doc = Assert.IsType<TallComponents.PDF.Document>(imgs[0].image_data);
                 Assert.Same(doc, imgs[1].image_data);
@@ -129,8 +113,10 @@ namespace QCImage.Tests
         [InlineData("wave_be.dcm")]
         public void WaveformIsSetAsideAndItsWaveFileHoldsTheTone(string fixture)
         {
-            using (Viewport v = Load(vp => vp.waveforms_unassigned.Count == 1 && vp.imgs.Count == 0, fixture))
+            using (Viewport v = TestHost.Load(fixture))
             {
+                Assert.Empty(v.imgs);
+                Assert.Single(v.waveforms_unassigned);
                 using (WaveFile wf = new WaveFile((QCImage.Image)v.waveforms_unassigned[0]))
                 {
                     wf.WaveBuffer.Position = 0;
@@ -149,8 +135,9 @@ namespace QCImage.Tests
         [Fact]
         public void FileThatIsNoDicomGivesTheErrorPage()
         {
-            using (Viewport v = Load(vp => vp.imgs.Count == 1 && ((QCImage.Image)vp.imgs[0]).bm != null, "notdicom.dcm"))
+            using (Viewport v = TestHost.Load("notdicom.dcm"))
             {
+                Assert.Single(v.imgs);
                 Bitmap page = (Bitmap)SRtoBMP.TextToBitmap(new ArrayList { "", "", "", "", "Unable to process image" }, 72)[0];
                 Assert.Equal(Pixels(page), Pixels(((QCImage.Image)v.imgs[0]).bm));
             }

@@ -19,32 +19,6 @@ namespace QCImage.Tests
             TestHost.Install();
         }
 
-        // raises a mouse event as the control does (a subclass in this assembly would not find the cursors)
-        private static void Mouse(Viewport v, string on, int x, int y)
-        {
-            typeof(Control).GetMethod(on, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .Invoke(v, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x, y, 0) });
-        }
-
-        // the fixtures loaded as a host does, and painted once (that lays out the cell)
-        private static Viewport Show(params string[] names)
-        {
-            Viewport v = new Viewport(new Size(256, 256), true);
-            v.Init(names.Select(TestHost.Fixture).ToArray(), null);
-            v.ContinueLoading();
-            for (int i = 0; i < 100 && (v.isLoadingPending() || v.imgs.Cast<QCImage.Image>().Any(im => !im.IsLoaded())); i++)
-                Thread.Sleep(100);
-            Paint(v);
-            return v;
-        }
-
-        private static void Paint(Viewport v)
-        {
-            using (Bitmap b = new Bitmap(v.Width, v.Height))
-            using (Graphics g = Graphics.FromImage(b))
-                v.Viewport_Paint(v, new PaintEventArgs(g, v.ClientRectangle));
-        }
-
         // answers the next modal dialog of type T (and name) from inside its loop
         private static void Answer<T>(Action<T> answer, string text = null) where T : Form
         {
@@ -80,7 +54,7 @@ namespace QCImage.Tests
         [InlineData(true)]
         public void ImageDetailsListsTheShownImagesElementsAndPrivateOnesOnlyWithAll(bool all)
         {
-            Viewport v = Show("ct1.dcm");
+            Viewport v = User.Load("ct1.dcm");
             string[] rows = null;
             Answer<ImageDetails>(d => { rows = Rows(d); d.Close(); });
             v.DisplayImageDetails(all);
@@ -96,7 +70,7 @@ namespace QCImage.Tests
         [Fact]
         public void ExportImageAsJpegWritesTheImageAsShownWithItsMask()
         {
-            Viewport v = Show("ct1.dcm");
+            Viewport v = User.Load("ct1.dcm");
             v.img.Invert();
             v.DrawTextOverlays = false;
             BoxOverlay mask = new BoxOverlay();
@@ -128,7 +102,7 @@ namespace QCImage.Tests
         [InlineData("encapsulated.dcm")]
         public void ExportSeriesAsDicomWritesEachObjectOnceThatReadsBackTheSame(string name)
         {
-            Viewport v = Show(name);
+            Viewport v = User.Load(name);
             string folder = TempFolder();
             v.ExportSeriesDICOM(folder);
             v.Dispose();
@@ -170,7 +144,7 @@ namespace QCImage.Tests
         [Fact]
         public void AMarkerIsAddedHitAndDeletedThroughItsMenu()
         {
-            Viewport v = Show("ct1.dcm");
+            Viewport v = User.Load("ct1.dcm");
             v.QCMode = 1;
             string[] offered = null;
             Answer<OverlayChooser>(f => { offered = f.Controls.OfType<ListBox>().Single().Items.Cast<string>().ToArray(); ((Button)f.AcceptButton).PerformClick(); });
@@ -178,17 +152,17 @@ namespace QCImage.Tests
             Assert.Equal(new[] { "marker.png" }, offered);
             Assert.Equal(Viewport.ToolType.TOOL_GLIFF, v.tool);
             PacsForm.PgfWidget marker = (PacsForm.PgfWidget)v.img.Widgets.Cast<object>().Single();
-            Paint(v);
+            v.Repaint();
 
             // the marker is a tenth of the cell high, in its middle
             Rectangle cell = v.cells[0];
             Point middle = new Point(cell.X + cell.Width / 2, cell.Y + cell.Height / 2);
             Assert.True(marker.HitTest(middle.X, middle.Y));
             Assert.False(marker.HitTest(middle.X, middle.Y + cell.Height / 10));
-            Mouse(v, "OnMouseDown", 5, 5);
+            v.Down(5, 5);
             Assert.Null(v.img.m_FocusedWidget);
-            Mouse(v, "OnMouseDown", middle.X, middle.Y);
-            Mouse(v, "OnMouseUp", middle.X, middle.Y);
+            v.Down(middle.X, middle.Y);
+            v.Up(middle.X, middle.Y);
             Assert.Same(marker, v.img.m_FocusedWidget);
 
             marker.ShowMenu(v, middle.X, middle.Y);
@@ -201,14 +175,14 @@ namespace QCImage.Tests
         [Fact]
         public void AMaskAppliedToTheEntireSeriesLandsOnEveryImage()
         {
-            Viewport v = Show("ct1.dcm", "ct2.dcm", "ct3.dcm");
+            Viewport v = User.Load("ct1.dcm", "ct2.dcm", "ct3.dcm");
             v.QCMode = 1;
             List<int> counts = new List<int>();
             v.maskChanged += (s, count, tl, br) => counts.Add(count);
             TestHost.MenuItem(v, "Mask Tool").PerformClick();
             Answer<Form>(f => f.Controls.OfType<Button>().Single(b => b.Text == "Yes").PerformClick(), "Mask Tool");
-            Mouse(v, "OnMouseDown", 60, 60);
-            Mouse(v, "OnMouseUp", 150, 150);
+            v.Down(60, 60);
+            v.Up(150, 150);
             QCImage.Image[] images = v.imgs.Cast<QCImage.Image>().ToArray();
             v.Dispose();
 

@@ -1,6 +1,8 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 
 // libgdiplus (pango) crashes when two tests draw text at once, and Viewports share static tables: one test at a time
@@ -31,6 +33,46 @@ namespace QCImage.Tests
         public static string Fixture(string name)
         {
             return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "fixtures", name);
+        }
+
+        public static Viewport Load(params string[] fixtures)
+        {
+            return Load(null, true, fixtures);
+        }
+
+        /// <summary>
+        /// The fixtures loaded as a host loads them (Init, then ContinueLoading), once the loading thread
+        /// has finished with every image: an image counts as loaded only when the queue is done with it too.
+        /// </summary>
+        public static Viewport Load(string password, bool use_compressed, params string[] fixtures)
+        {
+            Viewport v = new Viewport(new Size(256, 256), true);
+            v.use_compressed = use_compressed;
+            v.Init(fixtures.Select(Fixture).ToArray(), password);
+            v.ContinueLoading();
+            Wait(v);
+            return v;
+        }
+
+        public static void Wait(Viewport v)
+        {
+            for (DateTime until = DateTime.Now.AddSeconds(20); Pending(v) && DateTime.Now < until; )
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+        }
+
+        private static bool Pending(Viewport v)
+        {
+            try
+            {
+                return v.isLoadingPending() || v.imgs.Cast<QCImage.Image>().Any(im => !im.IsLoaded());
+            }
+            catch (InvalidOperationException) // the loader changed imgs meanwhile
+            {
+                return true;
+            }
         }
 
         public static ToolStripMenuItem MenuItem(Viewport v, string name)

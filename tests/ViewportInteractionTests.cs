@@ -17,12 +17,7 @@ namespace QCImage.Tests
     {
         public static Viewport Load(params string[] fixtures)
         {
-            Viewport v = new Viewport(new Size(256, 256), true);
-            v.Init(fixtures.Select(TestHost.Fixture).ToArray(), null);
-            v.ContinueLoading();
-            DateTime until = DateTime.Now.AddSeconds(20);
-            while (v.isLoadingPending() && DateTime.Now < until)
-                Pump(50);
+            Viewport v = TestHost.Load(fixtures);
             v.Repaint();
             return v;
         }
