@@ -1,11 +1,9 @@
 using System;
 using System.Collections;
-using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Threading;
 using NAudio.Wave;
 using QCImage;
 using SRBitmapCreator;
