@@ -46,6 +46,19 @@ namespace QCImage.Tests
         }
 
         [Theory]
+        [InlineData("ct_s12.dcm")]   // 12 bits stored, sign-extended above the high bit as dcmtk writes them
+        [InlineData("ct_z12.dcm")]   // 12 bits stored, zeros above the high bit
+        public void TwelveBitSignedValuesReadTheSameWhateverStandsAboveTheHighBit(string fixture)
+        {
+            using (Viewport v = TestHost.Load(fixture))
+            {
+                // raw (20*(x+y) - 400)/2, plus the rescale intercept -1024
+                Assert.Equal("-1224", v.img.GetPixelValue(0, 0));
+                Assert.Equal("36", v.img.GetPixelValue(63, 63));
+            }
+        }
+
+        [Theory]
         [InlineData("multiframe.dcm")]
         [InlineData("encapsulated.dcm")]
         public void AMultiFrameObjectBecomesOneImagePerFrame(string fixture)

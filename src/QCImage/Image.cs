@@ -2018,7 +2018,7 @@ namespace QCImage
                         }
                         for (int i = 0; i < m_height*m_width; i++)
                         {
-                            if (high_bit_mask > 0 && (p[i] & high_bit_mask) > 0)
+                            if (high_bit_mask > 0 && (p[i] & high_bit_mask) > 0 && p[i] > 0)
                                 p[i] -= (short)(1<<(high_bit+1));
                             stats.img_min = Math.Min(stats.img_min, p[i]);
                             stats.img_max = Math.Max(stats.img_max, p[i]);
