@@ -159,6 +159,15 @@ namespace QCImage.Tests
                 Assert.Equal("A", im.orientation.TopLabel);
                 Assert.False(im.m_invert);
             }
+            using (Viewport v = User.Load("rgb.dcm"))
+            {
+                Color topLeft = v.img.GetBitmap().GetPixel(0, 0);
+                v.Menu("Rotate Right 90");
+                v.Repaint();
+                Bitmap turned = v.img.GetBitmap();
+                Assert.Equal(topLeft, turned.GetPixel(turned.Width - 1, 0));
+                Assert.NotEqual(topLeft, turned.GetPixel(0, 0));
+            }
         }
 
         [Fact]

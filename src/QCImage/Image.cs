@@ -2507,6 +2507,8 @@ namespace QCImage
                 m_transform = this.CombineTransforms(m_transform, t);
                 if (orientation != null)
                     this.orientation.Transform(t);
+                if (bm != null && bm.PixelFormat != PixelFormat.Format8bppIndexed)
+                    bm = new Bitmap(bm);
                 if (bm != null)
                     bm.RotateFlip(t);
             }
