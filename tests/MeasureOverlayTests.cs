@@ -68,6 +68,48 @@ namespace QCImage.Tests
         }
 
         [Fact]
+        public void ALineDrawnByTwoClicksIsSelectedByHoveringAndDeletedWithTheDeleteKey()
+        {
+            using (Viewport v = User.Load("ct1.dcm"))
+            {
+                v.Key(Keys.M);
+                v.ClickAt(40, 40);
+                v.MoveTo(200, 120, MouseButtons.None);
+                v.ClickAt(200, 120);
+                Overlay line = (Overlay)v.img.MeasureOverlays.Cast<object>().Single();
+                Assert.Null(v.edit_lo);
+
+                v.MoveTo(120, 80, MouseButtons.None);
+                Assert.True(line.selected);
+                using (Timer answer = new Timer { Interval = 200 })
+                {
+                    answer.Tick += (s, e) =>
+                    {
+                        foreach (Button ok in Application.OpenForms.Cast<Form>().SelectMany(f => f.Controls.OfType<Button>()).Where(b => b.Text == "OK").ToList())
+                            ok.PerformClick();
+                    };
+                    answer.Start();
+                    v.Key(Keys.Delete);
+                }
+                Assert.Empty(v.img.MeasureOverlays);
+            }
+        }
+
+        [Fact]
+        public void ALevelLineDrawnByTwoClicksIsKeptWithItsLength()
+        {
+            using (Viewport v = User.Load("ct1.dcm"))
+            {
+                v.Key(Keys.M);
+                v.ClickAt(40, 100);
+                v.MoveTo(200, 100, MouseButtons.None);
+                v.ClickAt(200, 100);
+                LineOverlay line = (LineOverlay)v.img.MeasureOverlays.Cast<object>().Single();
+                Assert.Equal(new[] { new Point(10, 25), new Point(50, 25) }, new[] { line.ip1, line.ip2 });
+            }
+        }
+
+        [Fact]
         public void ATooSmallRoiIsDiscarded()
         {
             using (Viewport v = User.Load("uniform.dcm"))

@@ -488,7 +488,7 @@ namespace QCImage
 						{
 							lo = edit_lo;
 							lo.ip2 = pb.DisplayToImage(lastpos, c);
-							if (Math.Abs(lo.ip1.X - lo.ip2.X) < 3 || Math.Abs(lo.ip1.Y - lo.ip2.Y) < 3)
+							if (Math.Abs(lo.ip1.X - lo.ip2.X) < 3 && Math.Abs(lo.ip1.Y - lo.ip2.Y) < 3)
 							{
 								pb.get_cell_image(c).MeasureOverlays.Remove(lo);
 								pb.Invalidate();
@@ -498,6 +498,7 @@ namespace QCImage
 							}
 						}
 
+						pb.get_cell_image(c).MeasureOverlays.Remove(lo);
 						pb.get_cell_image(c).MeasureOverlays.Add(lo);
 						edit_lo = lo;
 					}
@@ -565,6 +566,7 @@ namespace QCImage
 							}
 						}
 
+						pb.get_cell_image(c).MeasureOverlays.Remove(lo);
 						pb.get_cell_image(c).MeasureOverlays.Add(lo);
 						edit_lo = lo;
 					}
