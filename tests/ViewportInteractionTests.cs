@@ -33,12 +33,15 @@ namespace QCImage.Tests
         }
 
         /// <summary>Paints the viewport as the screen would (this lays out its cells).</summary>
-        public static void Repaint(this Viewport v)
+        public static Bitmap Painted(this Viewport v)
         {
-            using (Bitmap bm = new Bitmap(v.Width, v.Height))
+            Bitmap bm = new Bitmap(v.Width, v.Height);
             using (Graphics g = Graphics.FromImage(bm))
                 v.Viewport_Paint(v, new PaintEventArgs(g, v.ClientRectangle));
+            return bm;
         }
+
+        public static void Repaint(this Viewport v) { v.Painted().Dispose(); }
 
         private static void Raise(Viewport v, string on, EventArgs e)
         {

@@ -1,6 +1,8 @@
 using System.ComponentModel;
 using System.Drawing;
+using System.Drawing.Printing;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using QCImage;
 using Xunit;
@@ -33,6 +35,33 @@ namespace QCImage.Tests
                 Assert.Equal(Keys.F2, Viewport.PresetTable.presets_entries.Single(p => p.m_name == "Lung").m_key);
                 Assert.Equal("1500/-600", items[1].Tag);
                 Assert.DoesNotContain(items, i => i.Text == "Brain");
+            }
+            // PT images open in the Hot Iron colours, MR ones in grey at their header's window/level
+            using (Viewport pt = new Viewport(new Size(256, 256), true))
+            using (Viewport mr = new Viewport(new Size(256, 256), true))
+            {
+                pt.InitializePresets("PT");
+                mr.InitializePresets("MR");
+                Assert.Equal(Color.FromArgb(255, 45, 0), pt.Palette.Entries[100]);
+                Assert.Null(mr.Palette);
+            }
+        }
+
+        [Fact]
+        public void PrintImageDrawsThePictureAndItsTextOnThePage()
+        {
+            using (Viewport v = User.Load("ct1.dcm"))
+            using (Bitmap page = new Bitmap(400, 400))
+            using (Graphics g = Graphics.FromImage(page))
+            {
+                g.Clear(Color.White);
+                typeof(Viewport).GetMethod("printDocument_PrintPage", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(v,
+                    new object[] { null, new PrintPageEventArgs(g, new Rectangle(50, 50, 300, 300), new Rectangle(0, 0, 400, 400), null) });
+                Assert.Equal(Color.White.ToArgb(), page.GetPixel(25, 25).ToArgb());
+                // the CT's middle is grey (about 109); its top left is dark but for the patient's name in white
+                Color middle = page.GetPixel(200, 200);
+                Assert.InRange(middle.R, 80, 140);
+                Assert.Contains(Enumerable.Range(50, 150), x => Enumerable.Range(50, 12).Any(y => page.GetPixel(x, y).R > 200));
             }
         }
 

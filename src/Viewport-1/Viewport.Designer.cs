@@ -296,13 +296,14 @@ namespace QCImage
         {
             PrintDialog d = new PrintDialog();
             d.Document = new System.Drawing.Printing.PrintDocument();
-            d.Document.PrintPage += delegate (object s, System.Drawing.Printing.PrintPageEventArgs pe)
-            {   // drawn at 300 dpi (the margins are in 1/100 inch), then placed: Mono's printer graphics measure text wrongly
-                using (Bitmap b = PaintOffScreen(img, new Size(pe.MarginBounds.Width * 3, pe.MarginBounds.Height * 3)))
-                    pe.Graphics.DrawImage(b, pe.MarginBounds);
-            };
+            d.Document.PrintPage += printDocument_PrintPage;
             if (img != null && d.ShowDialog(this) == DialogResult.OK)
                 d.Document.Print();
+        }
+        private void printDocument_PrintPage(object sender, System.Drawing.Printing.PrintPageEventArgs pe)
+        {   // drawn at 300 dpi (the margins are in 1/100 inch), then placed: Mono's printer graphics measure text wrongly
+            using (Bitmap b = PaintOffScreen(img, new Size(pe.MarginBounds.Width * 3, pe.MarginBounds.Height * 3)))
+                pe.Graphics.DrawImage(b, pe.MarginBounds);
         }
         private void dicomprintToolStripMenuItem_Click(object sender, EventArgs e) { HandToHost(sender); }
         private void HandToHost(object sender)
