@@ -2507,10 +2507,12 @@ namespace QCImage
                 m_transform = this.CombineTransforms(m_transform, t);
                 if (orientation != null)
                     this.orientation.Transform(t);
-                if (bm != null && bm.PixelFormat != PixelFormat.Format8bppIndexed)
-                    bm = new Bitmap(bm);
                 if (bm != null)
+                {
+                    if (bm.PixelFormat != PixelFormat.Format8bppIndexed)
+                        bm = new Bitmap(bm); // libgdiplus aborts rotating a colour bitmap in place once it has been drawn
                     bm.RotateFlip(t);
+                }
             }
             catch { }
         }
