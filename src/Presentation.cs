@@ -50,6 +50,8 @@ namespace QCImage
 				this.m_level = source.m_level;
 				this.m_autowl = source.m_autowl;
 				this.m_invert = source.m_invert;
+				if (this.bm != null && this.bm != source.bm)
+					this.bm.Dispose();
 				if ((copy_bitmap == true) && source.bm != null)
 				{
 					this.bm = (Bitmap) source.bm.Clone();

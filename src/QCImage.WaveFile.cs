@@ -57,11 +57,11 @@ namespace QCImage
             int n_bitspersample = 0;
             DO.GetI(0x5400, 0x1004, ref n_bitspersample);
             
-            if (transfer_syntax == "1.2.840.10008.1.2.2")
+            if (transfer_syntax == "1.2.840.10008.1.2.2" && n_bitspersample > 8)
             {
                 byte byte_tmp;
                 //need to flip the bytes
-                for (int j = 0; j < b.Length; j += 2)
+                for (int j = 0; j + 1 < b.Length; j += 2)
                 {
                     byte_tmp = b[j];
                     b[j] = b[j + 1];

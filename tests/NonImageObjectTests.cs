@@ -130,6 +130,27 @@ namespace QCImage.Tests
             }
         }
 
+        [Theory]
+        [InlineData("ct1.dcm", 40, 80)]      // 64 pixels shown on 256: the anchor, pixel (10,20), at (40,80)
+        [InlineData("mammo.dcm", 80, 96)]    // 32 pixels shown flipped top to bottom: the anchor pixel on row 12
+        public void APresentationStateTextWithNoBoxStandsAtItsAnchor(string image, int x, int y)
+        {
+            using (Viewport v = User.Load(image, "gsps.dcm"))
+            using (Bitmap without = v.Painted())
+            {
+                Assert.Single(v.gsps);
+                v.DrawGSPS = true; // as the host does when the viewer raises LoadGSPS
+                using (Bitmap with = v.Painted())
+                {
+                    Point[] text = (from px in Enumerable.Range(0, 256) from py in Enumerable.Range(0, 256)
+                                    where with.GetPixel(px, py) != without.GetPixel(px, py) select new Point(px, py)).ToArray();
+                    Assert.NotEmpty(text);
+                    Assert.InRange(text.Min(p => p.X), x - 2, x + 6);
+                    Assert.InRange(text.Min(p => p.Y), y - 2, y + 6);
+                }
+            }
+        }
+
         [Fact]
         public void FileThatIsNoDicomGivesTheErrorPage()
         {

@@ -953,7 +953,7 @@ namespace QCImage
 	
 										ii.SetImageParams(raw_rgb, type1, columns, rows, aspect_ratio, 
                                             rwindow, rlevel, r_intercept, r_slope,
-											index+j1, total, m_ratio, vp.OverlayLevel++);
+											index+j1, total, m_ratio, vp.OverlayLevel);
 										if (vp.imgs.Count > j1 && vp.imgs[j1] != null && frame_index > 0)
 										{
 											Image ci = (Image)vp.imgs[j1];
@@ -1247,8 +1247,9 @@ namespace QCImage
 															int enclen = rows * columns * unit;
 															byte* prle = ppixels+i;
 															byte* pdec = prgb + unit*cc*rows*columns + (unit-1 - dd);
+															byte* pend = pdec + enclen; /* the end of this segment's plane */
 		
-															for (int cmdcount = 0; cmdcount < enclen && (pdec < prgb+length) && (prle < (ppixels+pixels.Length)); cmdcount++)
+															for (int cmdcount = 0; cmdcount < enclen && (pdec < pend) && (prle < (ppixels+pixels.Length)); cmdcount++)
 															{
 																sbyte val = (sbyte)(*prle++);
 																if (val >= 0)
@@ -1256,9 +1257,9 @@ namespace QCImage
 																	/* copy next val+1 bytes literal */
 																	for (int qq = 0; qq < val+1; qq++)
 																	{
-																		if (prle < (ppixels+pixels.Length))
+																		if (prle < (ppixels+pixels.Length) && pdec < pend)
 																			*pdec = *prle++;
-																		if (pdec < prgb+length)
+																		if (pdec < pend)
 																			pdec += unit;
 																	}
 																}
@@ -1270,8 +1271,9 @@ namespace QCImage
 																		b3 = *prle++;
 																	for (int qq = 0; qq < -val+1; qq++)
 																	{
-																		*pdec = b3;
-																		if (pdec < prgb+length)
+																		if (pdec < pend)
+																			*pdec = b3;
+																		if (pdec < pend)
 																			pdec += unit;
 																	}
 																}
@@ -1569,7 +1571,7 @@ namespace QCImage
                         {
 							Transform(RotateFlipType.Rotate180FlipX);
                             foreach (Image img in ((Viewport)this.current_presentation.Tag).gsps)
-                                img.Transform(RotateFlipType.RotateNoneFlipX);
+                                img.Transform(RotateFlipType.Rotate180FlipX);
                         }
 					}
 				}
@@ -1723,6 +1725,8 @@ namespace QCImage
                                     }
                                 }
                                 break;
+                            default:
+                                return false;
                         }
                         m_databuffer = null;
                         m_databuffer = buf;
@@ -1915,6 +1919,7 @@ namespace QCImage
                     maxIndex = 65535;
                     EndIndex += 32768;
                     TestLevel += 32768;
+                    level += 32768;
                     break;
                 default:
                     return null;
@@ -2510,7 +2515,8 @@ namespace QCImage
                 if (bm != null)
                 {
                     if (bm.PixelFormat != PixelFormat.Format8bppIndexed)
-                        bm = new Bitmap(bm); // libgdiplus aborts rotating a colour bitmap in place once it has been drawn
+                        using (Bitmap drawn = bm)
+                            bm = new Bitmap(drawn); // libgdiplus aborts rotating a colour bitmap in place once it has been drawn
                     bm.RotateFlip(t);
                 }
             }
@@ -3037,7 +3043,7 @@ namespace QCImage
 				np = new Presentation(v, this.current_presentation, this);
             if (this.current_presentation != null)
 			{
-				if (current_presentation.deleted || ((m_sop_type != SOPType.SOP_WAVEFORM || 
+				if (current_presentation.deleted || ((m_sop_type != SOPType.SOP_WAVEFORM && 
                     m_sop_type != SOPType.SOP_GSPS) && current_presentation.IsEmpty()))
 				{
 					current_presentation.Dispose();
@@ -3368,6 +3374,7 @@ namespace QCImage
                 t1.Draw(g, f1, Brushes.Black, Brushes.White, clientRect, arrowpts);
                 t2.Draw(g, f1, Brushes.Black, Brushes.White, clientRect, arrowpts);
             }
+            f1.Dispose();
         }
         public void DrawLines(Graphics g, Font f, Viewport v, int cell_index)
         {
@@ -3540,9 +3547,9 @@ namespace QCImage
 												(int)anchor_pt.Y, cell_index, this.m_orig_transform, 
 												v, m_width, m_height);
                                         else if (gsps_transform == RotateFlipType.Rotate180FlipX)
-                                            p = DisplayToImage(m_width, m_height - (int)anchor_pt.Y, cell_index, m_orig_transform, v, m_width, m_height);
+                                            p = DisplayToImage((int)textpoint_x, m_height - (int)anchor_pt.Y, cell_index, m_orig_transform, v, m_width, m_height);
                                         else
-                                            p = DisplayToImage((int)(m_width - textpoint_x),
+                                            p = DisplayToImage((int)textpoint_x,
 												(int)anchor_pt.Y, cell_index, this.m_orig_transform, 
 												v, m_width, m_height);
                                         Point newp = v.ImageToDisplay(new Point(p.X, p.Y), cell_index);
