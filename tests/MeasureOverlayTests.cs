@@ -110,6 +110,21 @@ namespace QCImage.Tests
         }
 
         [Fact]
+        public void AFinishedLineGivesBackTheToolChosenBeforeIt()
+        {
+            using (Viewport v = User.Load("ct1.dcm"))
+            {
+                v.Key(Keys.Z);
+                v.Key(Keys.M);
+                v.ClickAt(40, 40);
+                v.MoveTo(200, 120, MouseButtons.None);
+                v.ClickAt(200, 120);
+                Assert.Single(v.img.MeasureOverlays);
+                Assert.Equal(Viewport.ToolType.TOOL_ZOOM, v.tool);
+            }
+        }
+
+        [Fact]
         public void ATooSmallRoiIsDiscarded()
         {
             using (Viewport v = User.Load("uniform.dcm"))

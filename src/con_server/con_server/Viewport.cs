@@ -308,7 +308,7 @@ namespace QCImage
 
         public void RevertTool()
         {
-            tool = m_tool;
+            tool = m_old_tool;
         }
 
         public void SetTool(ToolType new_tool)
