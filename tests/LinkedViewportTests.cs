@@ -71,5 +71,13 @@ namespace QCImage.Tests
                     Assert.Equal(0, bm.GetPixel(128, 128).ToArgb());
             }
         }
+
+        // sagittal.dcm has no slice thickness: its one image, at x = 0, is the closest to any x
+        [Fact]
+        public void WithoutASliceThicknessTheClosestImageIsFound()
+        {
+            using (Viewport v = User.Load("sagittal.dcm"))
+                Assert.Equal(0, v.FindImageAtPosition(new float[] { 2f, 0f, 0f }, 1.0f));
+        }
     }
 }

@@ -903,7 +903,10 @@ namespace QCImage
                     else
                     {
                         if (i == 0)
+                        {
+                            idx = i;
                             best_distance = last_distance = distance;
+                        }
 
                         if (distance < best_distance)
                         {
