@@ -191,5 +191,26 @@ namespace QCImage.Tests
             Assert.True(mask.fill_inside && mask.propagate_series);
             Assert.All(images, im => Assert.Same(mask, im.BoxOverlays.Cast<object>().Single()));
         }
+
+        // multiframe.dcm in a 1x2 layout: the mask drawn on its second frame, in the second cell, lands on all four frames
+        [Fact]
+        public void AMaskOnAFrameInTheSecondCellLandsOnEveryFrame()
+        {
+            Viewport v = User.Load("multiframe.dcm");
+            v.ChangeLayout(1, 2, EventArgs.Empty);
+            v.Repaint();
+            v.QCMode = 1;
+            TestHost.MenuItem(v, "Mask Tool").PerformClick();
+            Answer<Form>(f => f.Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick());
+            Rectangle cell = v.cells[1];
+            v.Down(cell.X + 20, cell.Y + 20);
+            v.Up(cell.Right - 20, cell.Bottom - 20);
+            QCImage.Image[] images = v.imgs.Cast<QCImage.Image>().ToArray();
+            v.Dispose();
+
+            Assert.Equal(4, images.Length);
+            BoxOverlay mask = (BoxOverlay)images[1].BoxOverlays.Cast<object>().Single();
+            Assert.All(images, im => Assert.Same(mask, im.BoxOverlays.Cast<object>().Single()));
+        }
     }
 }

@@ -212,11 +212,11 @@ namespace QCImage
                                 {
                                     if (curr_img.frame_index > 0 || curr_img.multiframe_already_parsed)
                                     {//propagate to other frames
-                                        int prop_index = index - curr_img.frame_index;
+                                        int prop_index = index + n - curr_img.frame_index;
                                         for (int i = prop_index; i < imgs.Count; i++)
                                         {
                                             Image im = (Image)imgs[i];
-                                            if (i > index && im.frame_index == 0) break;
+                                            if (i > index + n && im.frame_index == 0) break;
                                             if (im != curr_img && !im.BoxOverlays.Contains(bo))
                                             {
                                                 im.SetPresentation(tg);
