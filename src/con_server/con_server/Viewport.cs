@@ -1007,12 +1007,15 @@ namespace QCImage
                     }
                     else
                     {
-                        int got_index = loadqueue.IndexOf(new LIA(cur_index, img));
-                        if (got_index >= 0)
+                        lock (loadqueue.SyncRoot)
                         {
-                            loadqueue.RemoveAt(got_index);
-                            if (VPImageLoaded != null)
-                                VPImageLoaded(this);
+                            int got_index = loadqueue.IndexOf(new LIA(cur_index, img));
+                            if (got_index >= 0)
+                            {
+                                loadqueue.RemoveAt(got_index);
+                                if (VPImageLoaded != null)
+                                    VPImageLoaded(this);
+                            }
                         }
 
                         if (img != null)
