@@ -858,7 +858,7 @@ namespace QCImage
 
                 // find the closest orientation axis
 
-                if (diff[0] < diff[1])
+                if (diff[0] < diff[1] && diff[0] < diff[2])
                     coord = 0;
                 else if (diff[1] < diff[2]) coord = 1;
                 else coord = 2;
