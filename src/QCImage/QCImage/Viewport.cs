@@ -454,7 +454,7 @@ namespace QCImage
         {
             foreach (BoxOverlay bo in img.BoxOverlays)
             {
-                if (bo.selected || !bo.finalized) return;
+                if (!bo.finalized) return;
             }
             switch (e.KeyCode)
             {	// respond to selected keys for key-down events
