@@ -394,8 +394,10 @@ namespace QCImage
 
             try
             {
-                wlChanged(this, ((Image)imgs[0]).m_window, ((Image)imgs[0]).m_level);
-                VPreset(this);
+                if (wlChanged != null && imgs.Count > 0)
+                    wlChanged(this, ((Image)imgs[0]).m_window, ((Image)imgs[0]).m_level);
+                if (VPreset != null)
+                    VPreset(this);
 
 
             }
