@@ -666,6 +666,8 @@ namespace QCImage
                 timer1.Tag = DateTime.Now;
                 nextloaded = true;
                 timer1.Start();
+                if (cine_rate > 0) // timer2 steers toward the series' own rate: toward none (0) it would slow the cine each second
+                    timer2.Start();
 
                 sf = new WaveFile(waveform);
                 sf.Tag = this;
