@@ -67,7 +67,7 @@ namespace QCImage
 			public float Get()
 			{ 
 				float val = 1.0f;
-				try { val = (float)(m_value-m_min)/(float)(m_max-m_min); } catch { }
+				try { if (m_max != m_min) val = (float)(m_value-m_min)/(float)(m_max-m_min); } catch { }
 				return val;
 			}
 		}
