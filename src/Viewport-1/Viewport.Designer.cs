@@ -134,8 +134,8 @@ namespace QCImage
         {
             if (img != null)
             {
-                ImageDetails d = new ImageDetails(img.DO, all);
-                d.ShowDialog(this);
+                using (ImageDetails d = new ImageDetails(img.DO, all))
+                    d.ShowDialog(this);
             }
             else
             {
