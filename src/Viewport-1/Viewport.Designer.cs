@@ -294,11 +294,13 @@ namespace QCImage
         }
         private void printToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            PrintDialog d = new PrintDialog();
-            d.Document = new System.Drawing.Printing.PrintDocument();
-            d.Document.PrintPage += printDocument_PrintPage;
-            if (img != null && d.ShowDialog(this) == DialogResult.OK)
-                d.Document.Print();
+            using (PrintDialog d = new PrintDialog())
+            using (d.Document = new System.Drawing.Printing.PrintDocument())
+            {
+                d.Document.PrintPage += printDocument_PrintPage;
+                if (img != null && d.ShowDialog(this) == DialogResult.OK)
+                    d.Document.Print();
+            }
         }
         private void printDocument_PrintPage(object sender, System.Drawing.Printing.PrintPageEventArgs pe)
         {   // drawn at 300 dpi (the margins are in 1/100 inch), then placed: Mono's printer graphics measure text wrongly
