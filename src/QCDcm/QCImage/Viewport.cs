@@ -188,11 +188,11 @@ namespace QCImage
             InitializeComponent();
 
             wl_cursor = new Cursor(this.GetType(), "Resources.wl.cur");
-            pan_cursor = new Cursor(this.GetType(), "Resources.handmove.cur");
-            zoom_cursor = new Cursor(this.GetType(), "Resources.zoom.cur");
-            cine_cursor = new Cursor(this.GetType(), "Resources.cine.cur");
+            pan_cursor = pan_cursor ?? new Cursor(this.GetType(), "Resources.handmove.cur");
+            zoom_cursor = zoom_cursor ?? new Cursor(this.GetType(), "Resources.zoom.cur");
+            cine_cursor = cine_cursor ?? new Cursor(this.GetType(), "Resources.cine.cur");
             measure_line_cursor = Cursors.Arrow;
-            no_cursor = new Cursor(this.GetType(), "Resources.Empty.cur");
+            no_cursor = no_cursor ?? new Cursor(this.GetType(), "Resources.Empty.cur");
 
             this.ClientSize = new Size(sz.Width, sz.Height);
             if (register_m_events)
