@@ -210,5 +210,18 @@ namespace QCImage.Tests
                 Assert.Equal(3, moved);
             }
         }
+
+        [Fact]
+        public void ARightImageInTheSecondColumnLiesAtTheRightEdgeOfItsOwnCell()
+        {
+            using (Viewport v = User.Load("ct1.dcm", "ct2.dcm"))
+            {
+                v.ChangeLayout(1, 2, EventArgs.Empty);
+                v.CenterImage = false;
+                ((QCImage.Image)v.imgs[1]).image_laterality = "R";
+                v.Repaint();
+                Assert.Equal(new Rectangle(128, 64, 128, 128), v.cells[1]);
+            }
+        }
     }
 }

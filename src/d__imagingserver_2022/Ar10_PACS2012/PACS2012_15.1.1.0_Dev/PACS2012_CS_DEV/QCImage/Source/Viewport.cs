@@ -117,7 +117,7 @@ namespace QCImage
 							if (c_img.image_laterality.StartsWith("L"))
 								r.X = client_rect_.X;
 							else
-								r.X = client_rect_.Width - r.Width;
+								r.X = client_rect_.Right - r.Width;
 						}
 
 						cells[cell_index] = r;
