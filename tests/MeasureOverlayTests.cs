@@ -136,5 +136,18 @@ namespace QCImage.Tests
                 Assert.Null(v.edit_lo);
             }
         }
+
+        [Fact]
+        public void AnUnfilledRectangleIsOutlinedInWhiteWithABlackRim()
+        {
+            using (Viewport v = User.Load("ct1.dcm"))
+            using (Bitmap bm = new Bitmap(256, 256))
+            using (Graphics g = Graphics.FromImage(bm))
+            {
+                new RectangleOverlay { points = new float[] { 10, 10, 50, 50 } }.Draw(g, v, null, 0);
+                Assert.Equal(Color.White.ToArgb(), bm.GetPixel(40, 120).ToArgb());
+                Assert.Equal(Color.Black.ToArgb(), bm.GetPixel(39, 120).ToArgb());
+            }
+        }
     }
 }

@@ -840,7 +840,7 @@ namespace QCImage
 				try
 				{
 					Rectangle outer_rect = get_rect(v, cell_index);
-					Rectangle inner_rect = new Rectangle(outer_rect.Location, outer_rect.Size);
+					Rectangle inner_rect = Rectangle.Inflate(outer_rect, 1, 1);
 				
 					if(fill)
 					{
