@@ -223,5 +223,25 @@ namespace QCImage.Tests
                 Assert.Equal(new Rectangle(128, 64, 128, 128), v.cells[1]);
             }
         }
+
+        [Fact]
+        public void AnAnnotationEditedInATallerSecondCellKeepsItsFontSize()
+        {
+            // the CT's cell 0 is 128 high, the portrait's cell 1 (16x64) is 256 high: 4 display pixels an image pixel
+            using (Viewport v = User.Load("ct1.dcm", "portrait.dcm"))
+            {
+                v.ChangeLayout(1, 2, EventArgs.Empty);
+                v.Repaint();
+                BoxOverlay note = new BoxOverlay { finalized = true, text = "note", Font = new Font("Arial", 12), ip1 = new Point(2, 20), ip2 = new Point(14, 40) };
+                v.get_cell_image(1).BoxOverlays.Add(note);
+                v.Down(192, 120);
+                TextBox tb = v.Controls.OfType<TextBox>().Single();
+                Assert.Equal(48, tb.Font.Size, 1);
+                Cursor.Position = Point.Empty;
+                typeof(Control).GetMethod("OnLeave", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tb, new object[] { EventArgs.Empty });
+                Assert.Empty(v.Controls.OfType<TextBox>());
+                Assert.Equal(12, note.Font.Size, 1);
+            }
+        }
     }
 }

@@ -749,7 +749,7 @@ namespace QCImage
 				BoxOverlay o = (BoxOverlay)tb.Tag;
 
 				// We need to adjust for zoom factors when modifying font-size
-				float zoom_factor = (float)(this.cells[0].Height) / (float)(img.m_height);
+				float zoom_factor = (float)(this.cells[this.cell_index].Height) / (float)(img.m_height);
 				o.Font = new Font(fonter.Font.FontFamily, fonter.Font.Size/zoom_factor, fonter.Font.Style);
 				tb.Font = fonter.Font;
 				this.Invalidate();
@@ -766,7 +766,7 @@ namespace QCImage
 				o.text = tb.Text;
 
 				// We need to adjust for zoom factors when modifying font-size
-				float zoom_factor = (float)(this.cells[0].Height) / (float)(img.m_height);
+				float zoom_factor = (float)(this.cells[this.cell_index].Height) / (float)(img.m_height);
 				o.Font = new Font(tb.Font.FontFamily, tb.Font.Size/zoom_factor, tb.Font.Style);
 
 				this.Controls.Remove(tb);
