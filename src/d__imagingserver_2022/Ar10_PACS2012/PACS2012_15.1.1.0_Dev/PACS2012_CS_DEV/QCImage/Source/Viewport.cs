@@ -303,7 +303,7 @@ namespace QCImage
 				if (c is PgfControl)
 				{
 					PgfControl pc = (PgfControl)c;
-					Point nl = ImageToDisplay((Point)((Control)pc).Tag, 0);
+					Point nl = ImageToDisplay((Point)((Control)pc).Tag, cell_index);
 					pc.Zoom = (1.0f * cells[cell_index].Height) / c_img.m_height;
 					if (Math.Abs(nl.X - ((Control)pc).Location.X) + Math.Abs(nl.Y - ((Control)pc).Location.Y) > 1)
 						((Control)pc).Location = nl;
