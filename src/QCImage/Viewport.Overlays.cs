@@ -654,6 +654,7 @@ namespace QCImage
 					Region r = new Region(v.cells[cell_index]);
 					r.Exclude(rect);
 					g.FillRegion(b, r);
+					r.Dispose();
 				}
 
 				b.Dispose();
@@ -682,6 +683,8 @@ namespace QCImage
 
 					g.DrawString(cell_index + "  " + text, font, Brushes.White, 
 						new RectangleF(rect.X, rect.Y, rect.Width, rect.Height), strFormat);
+					font.Dispose();
+					strFormat.Dispose();
 				}
 			}
 		}
