@@ -22,6 +22,7 @@ namespace QCImage
 			float size_factor = Math.Min(len_factor, wid_factor) / 2;
 
 			float size = Math.Max(8f, f.Size * size_factor);
+			f.Dispose();
 			if (!off_screen && size > 16)
 				size = 16;
 
@@ -194,6 +195,7 @@ namespace QCImage
 							if (cp2 != null)
 								overlay_bm.Palette = cp2;
 						}
+						alpha_attr.Dispose();
 					}
 				}
 				catch { }
