@@ -622,6 +622,8 @@ namespace QCImage
 				}
 				else if (pb.tool == Viewport.ToolType.TOOL_MEASURE_POINT)
 				{
+					if (ttp != null)
+						ttp.Dispose();
 					ttp = new ToolTip();
 					ttp.SetToolTip(pb, "");
 				}
