@@ -774,6 +774,8 @@ namespace QCImage
 				o.Font = new Font(tb.Font.FontFamily, tb.Font.Size/zoom_factor, tb.Font.Style);
 
 				this.Controls.Remove(tb);
+				tb.ContextMenu.Dispose();
+				this.BeginInvoke(new MethodInvoker(tb.Dispose)); // once its own event is done
 			}
 		}
 	}
