@@ -149,5 +149,22 @@ namespace QCImage.Tests
                 Assert.Equal(Color.Black.ToArgb(), bm.GetPixel(39, 120).ToArgb());
             }
         }
+
+        [Fact]
+        public void AnAnnotationShowsItsTextAlone()
+        {
+            using (Viewport v = User.Load("ct1.dcm"))
+            using (Bitmap drawn = new Bitmap(256, 256))
+            using (Bitmap expected = new Bitmap(256, 256))
+            using (Graphics g = Graphics.FromImage(drawn))
+            using (Graphics e = Graphics.FromImage(expected))
+            using (Font f = new Font("Arial", 12 * 4))
+            {
+                new BoxOverlay { finalized = true, text = "note", ip1 = new Point(10, 10), ip2 = new Point(50, 30) }.Draw(g, v, 0);
+                e.FillRectangle(Brushes.Black, 40, 40, 160, 80);
+                e.DrawString("note", f, Brushes.White, new RectangleF(40, 40, 160, 80), new StringFormat { FormatFlags = StringFormatFlags.NoWrap });
+                Assert.True(Enumerable.Range(0, 256 * 256).All(i => drawn.GetPixel(i % 256, i / 256) == expected.GetPixel(i % 256, i / 256)));
+            }
+        }
     }
 }

@@ -681,7 +681,7 @@ namespace QCImage
 					StringFormat strFormat = new StringFormat();
 					strFormat.FormatFlags = StringFormatFlags.NoWrap;
 
-					g.DrawString(cell_index + "  " + text, font, Brushes.White, 
+					g.DrawString(text, font, Brushes.White, 
 						new RectangleF(rect.X, rect.Y, rect.Width, rect.Height), strFormat);
 					font.Dispose();
 					strFormat.Dispose();
