@@ -44,7 +44,11 @@ namespace QCImage
 						Image c_img = get_cell_image(cell_index);
 						if (m_blank) return;
 						if (c_img != null)
-							PaintOneImage(pb, g, cell_index, c_img, pb.get_cell_client_rect(cell_index), false);
+							try
+							{
+								PaintOneImage(pb, g, cell_index, c_img, pb.get_cell_client_rect(cell_index), false);
+							}
+							catch { } // the next cells are still painted
 					}
 				}
 			}
