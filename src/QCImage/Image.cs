@@ -1272,9 +1272,10 @@ namespace QCImage
 																	for (int qq = 0; qq < -val+1; qq++)
 																	{
 																		if (pdec < pend)
+																		{
 																			*pdec = b3;
-																		if (pdec < pend)
 																			pdec += unit;
+																		}
 																	}
 																}
 																/* val == -128 is a nop */
