@@ -18,20 +18,3 @@ namespace QCImage
 		OVL_UNKNOWN = 9
 	}
 }
-
-internal sealed class StringHasher
-{
-	internal static UInt32 ComputeStringHash(string s)
-	{
-		uint num = 0;
-		if (s != null)
-		{
-			num = 2166136261u;
-			for (int i = 0; i < s.Length; i++)
-			{
-				num = ((uint)s[i] ^ num) * 16777619u;
-			}
-		}
-		return num;
-	}
-}
