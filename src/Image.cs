@@ -97,14 +97,14 @@ namespace QCImage
 
 		public class overlayInfo
 		{
-			public byte[][] m_byte_overlays = new byte[16][];
-			public int[] overlay_number_of_frames = new int[16];
-			public string[] image_frame_origin = new string[16];
-			public string[] desc = new string[16];
-			public string[] ovl_rows = new string[16];
-			public string[] ovl_cols = new string[16];
-			public string[] ovl_x = new string[16];
-			public string[] ovl_y = new string[16];
+			public byte[][] m_byte_overlays = new byte[max_bitmap_overlays][];
+			public int[] overlay_number_of_frames = new int[max_bitmap_overlays];
+			public string[] image_frame_origin = new string[max_bitmap_overlays];
+			public string[] desc = new string[max_bitmap_overlays];
+			public string[] ovl_rows = new string[max_bitmap_overlays];
+			public string[] ovl_cols = new string[max_bitmap_overlays];
+			public string[] ovl_x = new string[max_bitmap_overlays];
+			public string[] ovl_y = new string[max_bitmap_overlays];
 			public overlayInfo()
 			{
 			}
