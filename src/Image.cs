@@ -1212,19 +1212,19 @@ namespace QCImage
 														interlaced = true;
 														byte[] rgb = new byte[rows*columns*3];
 														size = rows*columns*2;
-														fixed (byte* rgbb = raw_rgb, fff = rgb)
+														fixed (byte* ppixels = raw_rgb, prgb = rgb)
 														{
-															byte* rr = rgbb;
-															byte* ff = fff;
+															byte* pp = ppixels;
+															byte* pr = prgb;
 															for (int xx = 0; xx < size; xx += 4)
 															{
-																*ff++ = *rr;
-																*ff++ = rr[2];
-																*ff++ = rr[3];
-																*ff++ = rr[1];
-																*ff++ = rr[2];
-																*ff++ = rr[3];
-																rr += 4;
+																*pr++ = *pp;
+																*pr++ = pp[2];
+																*pr++ = pp[3];
+																*pr++ = pp[1];
+																*pr++ = pp[2];
+																*pr++ = pp[3];
+																pp += 4;
 															}
 														}
 														raw_rgb = rgb;
