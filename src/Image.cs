@@ -3563,19 +3563,19 @@ namespace QCImage
                                     txt.Draw(g, f, Brushes.Black, Brushes.White, r, arrowpts);
                                     if (bb != null && aa != null)
                                     {
-                                        SizeF asdf = g.MeasureString(ch, f);
-                                        bb.points[2] = r.X + asdf.Width/2;
+                                        SizeF text_size = g.MeasureString(ch, f);
+                                        bb.points[2] = r.X + text_size.Width/2;
                                         if (r.Y > bb.points[1])
                                         {
                                             bb.points[3] = r.Y;
                                         }
-                                        else if (r.Y +asdf.Height < bb.points[1])
+                                        else if (r.Y +text_size.Height < bb.points[1])
                                         {
-                                            bb.points[3] = r.Y+asdf.Height;
+                                            bb.points[3] = r.Y+text_size.Height;
                                         }
                                         else
                                         {
-                                            bb.points[3] = r.Y + asdf.Height/2;
+                                            bb.points[3] = r.Y + text_size.Height/2;
                                         }
                                         Point p = v.DisplayToImage(new Point((int)bb.points[2], (int)bb.points[3]), 
                                             cell_index);
