@@ -3887,7 +3887,7 @@ namespace QCImage
             locy = y;
             locz = z;
         }
-        private Point[] GetScountLine(DicomObject scoutDO, DicomObject refDO)
+        private Point[] GetScoutLine(DicomObject scoutDO, DicomObject refDO)
         {
             string val = null;
             float[] ScoutOR = new float[6];
@@ -4019,7 +4019,7 @@ namespace QCImage
                 float[] NormalDCS = get_normal_plane(RefOR);
                 if (get_planes_product(NormalScout, NormalDCS) > 0.2)
                     return;
-                Point[] p = GetScountLine(v.ScoutRef.DO, DO);
+                Point[] p = GetScoutLine(v.ScoutRef.DO, DO);
                 curve.DrawLine(g, Pens.Green, Pens.Green, 
                     v.ImageToDisplay(p[0], cell_index), v.ImageToDisplay(p[1], cell_index));
             }
