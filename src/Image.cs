@@ -2103,9 +2103,9 @@ namespace QCImage
                         byte bytey = buf[at];
                         byte bytecb = buf[at+plane];
                         byte bytecr = buf[at+2*plane];
-                        int y1 = (int)bytey;
-                        int cb = (int)(bytecb - 128);
-                        int cr = (int)(bytecr - 128);
+                        int y1 = bytey;
+                        int cb = bytecb - 128;
+                        int cr = bytecr - 128;
                         int tr = Math.Max(Math.Min((int)(y1 + 1.402f * cr), 255), 0);
                         int tg = Math.Max(Math.Min((int)(y1 - 0.34413f * cb - 0.71414f * cr), 255), 0);
                         int tb = Math.Max(Math.Min((int)(y1 + 1.772f * cb), 255), 0);
@@ -2287,8 +2287,8 @@ namespace QCImage
                                 for (int j = 0; j < m_width*3; j += 3)
                                 {
                                     int y = buf[j];
-                                    int cb = (int)(buf[j+1] - 128);
-                                    int cr = (int)(buf[j+2] - 128);
+                                    int cb = buf[j+1] - 128;
+                                    int cr = buf[j+2] - 128;
                                     int tr = Math.Max(Math.Min((int)(y + 1.402f * cr), 255), 0);
                                     int tg = Math.Max(Math.Min((int)(y - 0.34413f * cb - 0.71414f * cr), 255), 0);
                                     int tb = Math.Max(Math.Min((int)(y + 1.772f * cb), 255), 0);
@@ -2307,8 +2307,8 @@ namespace QCImage
                                 for (int j = 0; j < m_width; j++)
                                 {
                                     byte bytey = y1[j];
-                                    int cb = (int)(buf2[j] - 128);
-                                    int cr = (int)(buf3[j] - 128);
+                                    int cb = buf2[j] - 128;
+                                    int cr = buf3[j] - 128;
                                     int tr = Math.Max(Math.Min((int)(bytey + 1.402f * cr), 255), 0);
                                     int tg = Math.Max(Math.Min((int)(bytey - 0.34413f * cb - 0.71414f * cr), 255), 0);
                                     int tb = Math.Max(Math.Min((int)(bytey + 1.772f * cb), 255), 0);
@@ -3811,7 +3811,7 @@ namespace QCImage
             }
             if (v.img.m_sop_type != Image.SOPType.SOP_SR)
             {
-                TextOverlay zm = new TextOverlay(((float)((float)v.cells[0].Width / m_width)).ToString("F2") + ":1", "Zoom: ", "", Position.OVL_BOTTOM_RIGHT);
+                TextOverlay zm = new TextOverlay(((float)v.cells[0].Width / m_width).ToString("F2") + ":1", "Zoom: ", "", Position.OVL_BOTTOM_RIGHT);
                 if (v.CenterImage == false && v.img != null && v.img.image_laterality == "R")
                     zm.Flip();
                 zm.Draw(g, f, Brushes.Black, Brushes.White, clientRect, arrowpts);
