@@ -2060,24 +2060,21 @@ namespace QCImage
                 case PixelType.PT_GRAY_BYTE:
                     fixed (byte* p1 = this.m_databuffer)
                     {
-                        int xx = (p1[y*m_width+x] + m_rescale_intercept);
-                        s = xx.ToString();
+                        s = (p1[y*m_width+x] + m_rescale_intercept).ToString();
                     }
                     break;
                 case PixelType.PT_GRAY_USHORT:
                     fixed (byte* p1 = this.m_databuffer)
                     {
                         ushort* p = (ushort*)p1;
-                        int xx = (p[y*m_width+x] + m_rescale_intercept);
-                        s = xx.ToString();
+                        s = (p[y*m_width+x] + m_rescale_intercept).ToString();
                     }
                     break;
                 case PixelType.PT_GRAY_SHORT:
                     fixed (byte* p1 = this.m_databuffer)
                     {
                         short* p = (short*)p1;
-                        int xx = (p[y*m_width+x] + m_rescale_intercept);
-                        s = xx.ToString();
+                        s = (p[y*m_width+x] + m_rescale_intercept).ToString();
                     }
                     break;
                 case PixelType.PT_RGB_BYTE:
