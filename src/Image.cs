@@ -3477,7 +3477,7 @@ namespace QCImage
                                     DicomObject anntext = (DicomObject)gs.GetTag(k).Value;
                                     PointF anchor_pt = new PointF(-1, -1);
                                     string b_o = "";
-                                    RectangleOverlay aa = null;
+                                    RectangleOverlay bounding_box = null;
                                     float [] rectpts = new float[4];
                                     if (anntext.GetF(0x0070, 0x0010, 0, ref rectpts[0]) &&
                                         anntext.GetF(0x0070, 0x0010, 1, ref rectpts[1]) &&
@@ -3494,11 +3494,11 @@ namespace QCImage
                                             }
                                         }
                                         anchor_pt = new PointF(rectpts[0], rectpts[1]);
-                                        aa = new RectangleOverlay();
-                                        aa.points = rectpts;
+                                        bounding_box = new RectangleOverlay();
+                                        bounding_box.points = rectpts;
                                     }
 
-                                    PolylineOverlay bb = null;
+                                    PolylineOverlay leader_line = null;
                                     string ch = null;
                                     float textpoint_x = 0;
                                     float textpoint_y = 0;
@@ -3521,10 +3521,10 @@ namespace QCImage
                                         anntext.GetS(0x0070, 0x0015, ref leader);
                                         if (leader.Trim().ToLower() == "y" && anchor_pt != new PointF(-1, -1))
                                         {
-                                            bb = new PolylineOverlay();
-                                            bb.points = new float[4];
-                                            bb.points[0] = textpoint_x;
-                                            bb.points[1] = textpoint_y;
+                                            leader_line = new PolylineOverlay();
+                                            leader_line.points = new float[4];
+                                            leader_line.points[0] = textpoint_x;
+                                            leader_line.points[1] = textpoint_y;
                                         }
                                     }
                                     if (anchor_pt == new PointF(-1, -1))
@@ -3533,9 +3533,9 @@ namespace QCImage
                                     }
                                     PointF [] arrowpts = new PointF[10];
                                     Rectangle r = clientRect;
-                                    if (aa != null) // using bounding box
+                                    if (bounding_box != null) // using bounding box
                                     {
-                                        r = aa.get_rect(v, cell_index);
+                                        r = bounding_box.get_rect(v, cell_index);
                                     }
                                     else
                                     {
@@ -3558,27 +3558,27 @@ namespace QCImage
                                     }
                                     TextOverlay txt = new TextOverlay(ch, new Point(r.X, r.Y));
                                     txt.Draw(g, f, Brushes.Black, Brushes.White, r, arrowpts);
-                                    if (bb != null && aa != null)
+                                    if (leader_line != null && bounding_box != null)
                                     {
                                         SizeF text_size = g.MeasureString(ch, f);
-                                        bb.points[2] = r.X + text_size.Width/2;
-                                        if (r.Y > bb.points[1])
+                                        leader_line.points[2] = r.X + text_size.Width/2;
+                                        if (r.Y > leader_line.points[1])
                                         {
-                                            bb.points[3] = r.Y;
+                                            leader_line.points[3] = r.Y;
                                         }
-                                        else if (r.Y +text_size.Height < bb.points[1])
+                                        else if (r.Y +text_size.Height < leader_line.points[1])
                                         {
-                                            bb.points[3] = r.Y+text_size.Height;
+                                            leader_line.points[3] = r.Y+text_size.Height;
                                         }
                                         else
                                         {
-                                            bb.points[3] = r.Y + text_size.Height/2;
+                                            leader_line.points[3] = r.Y + text_size.Height/2;
                                         }
-                                        Point p = v.DisplayToImage(new Point((int)bb.points[2], (int)bb.points[3]), 
+                                        Point p = v.DisplayToImage(new Point((int)leader_line.points[2], (int)leader_line.points[3]), 
                                             cell_index);
-                                        bb.points[2] = p.X;
-                                        bb.points[3] = p.Y;
-                                        bb.Draw(g, v, f, cell_index);
+                                        leader_line.points[2] = p.X;
+                                        leader_line.points[3] = p.Y;
+                                        leader_line.Draw(g, v, f, cell_index);
                                     }
                                 }
                             }
