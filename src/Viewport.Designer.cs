@@ -40,7 +40,7 @@ namespace QCImage
                     img.bm = img.GetBitmap(img.m_window, img.m_level, true);
                     Invalidate(false);
                     Update();
-                    ApllyWindowLevelToAllSlices(img);
+                    ApplyWindowLevelToAllSlices(img);
                     if (wlChanged != null)
                         wlChanged(this, img.m_window, img.m_level);
                 }

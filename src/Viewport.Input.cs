@@ -47,7 +47,7 @@ namespace QCImage
                                 }
                             }
                             tg.Invalidate();
-                            ApllyWindowLevelToAllSlices(get_cell_image(n));
+                            ApplyWindowLevelToAllSlices(get_cell_image(n));
                             if (wlChanged != null) wlChanged(this, window, level);
                         }
                         catch { }
@@ -364,7 +364,7 @@ namespace QCImage
             Invalidate();
         }
 
-        private void ApllyWindowLevelToAllSlices(Image curimg)
+        private void ApplyWindowLevelToAllSlices(Image curimg)
         {
             int temp_w = curimg.m_window;
             int temp_l = curimg.m_level;
