@@ -676,35 +676,35 @@ namespace QCImage
             // 
             this.p0TransparentStripMenuItem.Size = new System.Drawing.Size(109, 22);
             this.p0TransparentStripMenuItem.Text = "0 %";
-            this.p0TransparentStripMenuItem.Tag = (float)0.0f;
+            this.p0TransparentStripMenuItem.Tag = 0.0f;
             this.p0TransparentStripMenuItem.Click += new System.EventHandler(this.TransparencyStripMenuItem_Click);
             // 
             // p25TransparentStripMenuItem
             // 
             this.p25TransparentStripMenuItem.Size = new System.Drawing.Size(109, 22);
             this.p25TransparentStripMenuItem.Text = "25 %";
-            this.p25TransparentStripMenuItem.Tag = (float)0.25f;
+            this.p25TransparentStripMenuItem.Tag = 0.25f;
             this.p25TransparentStripMenuItem.Click += new System.EventHandler(this.TransparencyStripMenuItem_Click);
             // 
             // p50TransparentStripMenuItem
             // 
             this.p50TransparentStripMenuItem.Size = new System.Drawing.Size(109, 22);
             this.p50TransparentStripMenuItem.Text = "50 %";
-            this.p50TransparentStripMenuItem.Tag =(float) 0.5f;
+            this.p50TransparentStripMenuItem.Tag = 0.5f;
             this.p50TransparentStripMenuItem.Click += new System.EventHandler(this.TransparencyStripMenuItem_Click);
             //
             // p75TransparentStripMenuItem
             //
             this.p75TransparentStripMenuItem.Size = new System.Drawing.Size(109, 22);
             this.p75TransparentStripMenuItem.Text = "75 %";
-            this.p75TransparentStripMenuItem.Tag = (float)0.75f;
+            this.p75TransparentStripMenuItem.Tag = 0.75f;
             this.p75TransparentStripMenuItem.Click += new System.EventHandler(this.TransparencyStripMenuItem_Click);
             //
             // p100TransparentStripMenuItem
             //
             this.p100TransparentStripMenuItem.Size = new System.Drawing.Size(109, 22);
             this.p100TransparentStripMenuItem.Text = "100 %";
-            this.p100TransparentStripMenuItem.Tag = (float) 1.0f;
+            this.p100TransparentStripMenuItem.Tag = 1.0f;
             this.p100TransparentStripMenuItem.Click += new System.EventHandler(this.TransparencyStripMenuItem_Click);
 
 

@@ -369,15 +369,15 @@ namespace QCImage
             int ss = 100;
             Size sz = new Size((int)(ss / j), (int)(ss / j));
             Point loc = new Point(Width / 2 - ss / 2, Height / 2 - ss / 2);
-            Font f = new Font("Arial", 12f / (float)(j));
+            Font f = new Font("Arial", 12f / j);
 
             PGForm f2 = new PGForm();
-            f2.Zoom = (float)j;
+            f2.Zoom = j;
             f2.Size = this.Size;
             PgfStickyNote aa = f2.NewStickyNote(s, loc, sz, f);
             aa.ForeColor = Color.White;
             aa.MainBackColor = Color.FromArgb(128, Color.Black);
-            aa.Zoom = (float)j;
+            aa.Zoom = j;
             aa.Tag = DisplayToImage(loc,cell_index);
 
             aa.OnDoDrag += new PgfControl.OnDoDragHandler(pgf_OnDoDrag);
@@ -412,7 +412,7 @@ namespace QCImage
                 int cell_index = 0;
 
                 // try and select an overlay image
-                Image temp = (Image)get_cell_image(cell_index);
+                Image temp = get_cell_image(cell_index);
                 OverlayChooser mf = new OverlayChooser();
                 if (mf.ShowDialog() == System.Windows.Forms.DialogResult.OK && mf.selected_image != "")
                 {
@@ -447,7 +447,7 @@ namespace QCImage
                         (int)(cells[cell_index].X + cells[cell_index].Width / 2 - bb.Width * pgf1.Zoom * pgf1.Scale / 2f),
                         (int)(cells[cell_index].Y + cells[cell_index].Height / 2 - bb.Height * pgf1.Zoom * pgf1.Scale / 2f)); // for drawing after zoom change
 
-                    pgf1.user_data=(object)DisplayToImage(pgf1.Location,cell_index); // for pts_cache
+                    pgf1.user_data=DisplayToImage(pgf1.Location,cell_index); // for pts_cache
 
                     pgf1.Angle = 0;
 
