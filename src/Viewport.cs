@@ -362,29 +362,29 @@ namespace QCImage
         private void textToolStripMenuItem_Click(object sender, EventArgs ee)
         {
             int cell_index = 0;
-            float j = cells[cell_index].Height / (float)img.m_height;
+            float zoom = cells[cell_index].Height / (float)img.m_height;
 
             // display it
             string s = "some";
             int ss = 100;
-            Size sz = new Size((int)(ss / j), (int)(ss / j));
+            Size sz = new Size((int)(ss / zoom), (int)(ss / zoom));
             Point loc = new Point(Width / 2 - ss / 2, Height / 2 - ss / 2);
-            Font f = new Font("Arial", 12f / j);
+            Font f = new Font("Arial", 12f / zoom);
 
             PGForm f2 = new PGForm();
-            f2.Zoom = j;
+            f2.Zoom = zoom;
             f2.Size = this.Size;
-            PgfStickyNote aa = f2.NewStickyNote(s, loc, sz, f);
-            aa.ForeColor = Color.White;
-            aa.MainBackColor = Color.FromArgb(128, Color.Black);
-            aa.Zoom = j;
-            aa.Tag = DisplayToImage(loc,cell_index);
+            PgfStickyNote note = f2.NewStickyNote(s, loc, sz, f);
+            note.ForeColor = Color.White;
+            note.MainBackColor = Color.FromArgb(128, Color.Black);
+            note.Zoom = zoom;
+            note.Tag = DisplayToImage(loc,cell_index);
 
-            aa.OnDoDrag += new PgfControl.OnDoDragHandler(pgf_OnDoDrag);
-            aa.OnDelete += new PgfControl.OnDeleteHandler(pgf_OnDelete);
+            note.OnDoDrag += new PgfControl.OnDoDragHandler(pgf_OnDoDrag);
+            note.OnDelete += new PgfControl.OnDeleteHandler(pgf_OnDelete);
 
-            img.Controls.Add(aa);
-            this.Controls.Add(aa);
+            img.Controls.Add(note);
+            this.Controls.Add(note);
             fire_overlay_event();
         }
 
