@@ -867,8 +867,6 @@ namespace QCImage
 
 			string GetText(DicomObject DO)
 			{
-				string str = null;
-
 				try
 				{
 					ReadSpacing(DO);

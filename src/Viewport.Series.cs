@@ -640,12 +640,12 @@ namespace QCImage
         {
             get
             {
-                if (imgs1 != null)
-                    return ArrayList.Synchronized(imgs1);
+                if (m_imgs != null)
+                    return ArrayList.Synchronized(m_imgs);
                 else return new ArrayList();
             }
 
-            set { imgs1 = value; }
+            set { m_imgs = value; }
         }
 
         public void Cleanup()
@@ -655,7 +655,7 @@ namespace QCImage
                     {
                         loadqueue.Clear();
                         imgs.Clear();
-                        imgs1 = null;
+                        m_imgs = null;
                     }
                     if ((string)Cursor.Tag == "hidden")
                     {

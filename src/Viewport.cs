@@ -146,7 +146,7 @@ namespace QCImage
 
         private ToolType m_tool = ToolType.TOOL_WL;              // which tool was last selected, for when left button is let up
         private  ToolType m_old_tool = ToolType.TOOL_WL;    // when entering CINE mode, save old tool
-        private ArrayList imgs1 = new ArrayList();              // holds n_rows*n_columns QCImages , use cell_index to select current one
+        private ArrayList m_imgs = new ArrayList();              // holds n_rows*n_columns QCImages , use cell_index to select current one
         public ArrayList delayed_loading_images = new ArrayList();
         private bool copied_images_from_cache; 
 
