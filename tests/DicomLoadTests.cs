@@ -8,7 +8,7 @@ using Xunit;
 namespace QCImage.Tests
 {
     /// <summary>
-    /// The job of issue 3: a host opens DICOM files in a Viewport (Init + ContinueLoading) and sees them.
+    /// A host opens DICOM files in a Viewport (Init + ContinueLoading) and sees them.
     /// Fixture pixel values follow tests/fixtures/make-fixtures.sh.
     /// </summary>
     public class DicomLoadTests

@@ -9,7 +9,7 @@ using Xunit;
 namespace QCImage.Tests
 {
     /// <summary>
-    /// The job of issue 9: a host opens password-protected images, and images with a compressed cache
+    /// A host opens password-protected images, and images with a compressed cache
     /// that "Load original" replaces. Fixtures from tests/fixtures/make-crypt-fixtures.sh (password "secret").
     /// </summary>
     public class EncryptedImageTests
