@@ -227,11 +227,9 @@ namespace QCImage
 							{
 								Point p = new Point(5, 85);
 								Bitmap image_clone = (Bitmap)m_multiFrameIcon.Clone();
-								System.Drawing.Image _image = image_clone;
 
-								g.DrawImage(_image, p);
+								g.DrawImage(image_clone, p);
 								image_clone.Dispose();
-								_image.Dispose();
 							}
 							catch
 							{
