@@ -1108,10 +1108,10 @@ namespace QCImage
                 }
         }
 
-        private void LoadImageAsynchronously(object a)
+        private void LoadImageAsynchronously(object load_all)
         {
             LoadImageAsynchronously(true);
-            continue_loading = (bool)a;
+            continue_loading = (bool)load_all;
         }
 
         private IAsyncResult LoadImageAsynchronously()
