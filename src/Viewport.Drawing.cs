@@ -159,22 +159,22 @@ namespace QCImage
 						alpha_attr.SetColorMatrix(cm);
 
 						// find the overlay image corresponding to the currently displayed primary image
-						string scout_img_start, prime_start_d, scout_start_d;
-						scout_img_start = "";
+						string prime_img_start, prime_start_d, scout_start_d;
+						prime_img_start = "";
 						prime_start_d = "";
 						scout_start_d = "";
-						c_img.DO.GetS(0x20, 0x32, 2, ref scout_img_start);
+						c_img.DO.GetS(0x20, 0x32, 2, ref prime_img_start);
 
-						Image prim_im = (Image)(overlay_V.imgs[overlay_V.FindImageAtPosition(new float[3] { 0f, 0f, QCImage.Image.atof(scout_img_start) }, 1.0f)]);
+						Image overlay_im = (Image)(overlay_V.imgs[overlay_V.FindImageAtPosition(new float[3] { 0f, 0f, QCImage.Image.atof(prime_img_start) }, 1.0f)]);
 
-						Bitmap overlay_bm = prim_im.GetBitmap(overlay_V.img.m_window, overlay_V.img.m_level);
+						Bitmap overlay_bm = overlay_im.GetBitmap(overlay_V.img.m_window, overlay_V.img.m_level);
 						if (overlay_bm != null)
 						{
 							if (overlay_V.Palette != null)
 								overlay_bm.Palette = overlay_V.Palette;
 
 							c_img.DO.GetS(0x28, 0x30, 1, ref prime_start_d);
-							prim_im.DO.GetS(0x28, 0x30, 1, ref scout_start_d);
+							overlay_im.DO.GetS(0x28, 0x30, 1, ref scout_start_d);
 							
 
 							float zoom_factor_x, zoom_factor_y;
